@@ -206,7 +206,7 @@ namespace PelneLin {
 
         private async void renameIndexButton_Click(object sender, EventArgs e) {
             await runWithButtonsDisabled(async () => {
-                if(CrashDialog.emergencyStopWithWarning())
+                if(CrashDialog.emergencyStopWithWarning(OnWarning.OPERATION_NO))
                     return;
 
                 try {

@@ -1164,7 +1164,7 @@ namespace PelneLin
 					using (FSDirectory controlled
 						= FSDirectory.Open(new System.IO.DirectoryInfo(@"c:\this\does\not\exist\or\at\least\it\would\be\most\odd\if\it\did")))
 					{
-						using (IndexReader indexReader = IndexReader.Open(controlled, false))
+						using (IndexReader indexReader = DirectoryReader.Open(controlled))
 						{
 						}
 					}
@@ -2733,7 +2733,7 @@ namespace PelneLin
 					if (!checkPrimaryIndex())
 						return;
 
-					OpenIndex openIndexDialog = new OpenIndex(index, selectMode: true);
+					OpenIndex openIndexDialog = new OpenIndex(index, showCreateButton: true);
 					Utils.ShowModalDialog(openIndexDialog,
 						async dialogResult =>
 						{

@@ -209,7 +209,7 @@ namespace PelneLin
         /// </summary>
         public static void MessageBox_Show(string message, string vsMessage, string consoleMessage, string title, MessageBoxButtons buttons, MessageBoxIcon icon)
         {
-            _ = host.Messages.Notify(ForClient(message), title, icon);
+            host.Messages.Notify(ForClient(message), title, icon);
         }
 
         public static async Task<DialogResult> MessageBox_ShowAsync(string message, string vsMessage, string consoleMessage, MessageBoxButtons buttons, MessageBoxIcon icon)
