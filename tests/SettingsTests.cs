@@ -1,0 +1,114 @@
+using PelneLin;
+
+namespace PelneLin.Tests;
+
+[Collection("Settings")]
+public class SettingsTests : IDisposable
+{
+    private readonly string folder = Path.Combine(Path.GetTempPath(), "PelneLinSettings" + Guid.NewGuid().ToString("N"));
+
+    public SettingsTests()
+    {
+        Settings.settingsFolder = Directory.CreateDirectory(folder).FullName;
+        Settings.settingsPathname = Path.Combine(folder, "settings.json");
+        Settings.key = "";
+        Settings.trialDays = new List<string>();
+    }
+
+    public void Dispose()
+    {
+        Directory.Delete(folder, true);
+    }
+
+    private class FakeHost : IIndexHost
+    {
+        public List<int> reminders = new List<int>();
+        public bool EmergencyStop => false;
+        public bool ShowCrashDialog_Fatal(Exception e) => false;
+        public void ShowCrashDialog_Indexer(Exception e, Action<bool> keepGoing) => keepGoing(false);
+        public Task SaveSettingsAsync()
+        {
+            Settings.Save();
+            return Task.CompletedTask;
+        }
+        public void MessageBox_Show(string message, string title, MessageBoxButtons buttons, MessageBoxIcon icon) { }
+        public Task<DialogResult> MessageBox_ShowAsync(string message, string vsMessage, string consoleMessage, MessageBoxButtons buttons, MessageBoxIcon icon) => Task.FromResult(DialogResult.Cancel);
+        public void ShowTrialReminder(int daysRemaining) => reminders.Add(daysRemaining);
+    }
+
+    [Fact]
+    public void PartialLoadTakesTheFilesIndexesAndKeepsTheSearchOptions()
+    {
+        string solution = Path.Combine(folder, "app.sln");
+        Settings.solutions = new() { [solution] = new SolutionIndex(Path.Combine(folder, "app.idx"), false, "", "") };
+        Settings.getSecondaryIndexes(solution).Add(new SecondaryIndexEntry(solution, Path.Combine(folder, "lib.idx"), true, "/a", "/b"));
+        Settings.ensureInAllIndexes(Path.Combine(folder, "app.idx"));
+        Settings.isCaseSensitive = false;
+        Settings.sortOrder = ResultsSortOrder.ALPHABETICAL_BY_FILENAME;
+        Settings.Save();
+
+        // This process changes its options; another process's lists are what the file holds.
+        Settings.isCaseSensitive = true;
+        Settings.sortOrder = ResultsSortOrder.REVERSE_ALPHABETICAL_BY_PATH;
+        Settings.solutions = new();
+        Settings.secondaryIndexes = new();
+        Settings.allIndexes = new();
+        Settings.PartialLoad();
+
+        Assert.True(Settings.isCaseSensitive);
+        Assert.Equal(ResultsSortOrder.REVERSE_ALPHABETICAL_BY_PATH, Settings.sortOrder);
+        Assert.Equal(Path.Combine(folder, "app.idx"), Settings.solutions[solution].indexPathname);
+        SecondaryIndexEntry? entry = Settings.findSecondaryIndexEntry(solution, Path.Combine(folder, "lib.idx") + Path.DirectorySeparatorChar);
+        Assert.NotNull(entry);
+        Assert.True(entry.properties.isReadOnly);
+        Assert.Equal("/b", entry.properties.resultsPrefix);
+        Assert.Single(Settings.allIndexes);
+
+        Settings.Load();
+        Assert.False(Settings.isCaseSensitive);
+        Assert.Equal(ResultsSortOrder.ALPHABETICAL_BY_FILENAME, Settings.sortOrder);
+    }
+
+    private static List<string> pastDays(int count) =>
+        Enumerable.Range(1, count).Select(d => DateTime.Today.AddDays(-d).ToString("yyyy-MM-dd")).ToList();
+
+    [Fact]
+    public void TrialCountsEachDayOnceAndEndsAfterThirtyDays()
+    {
+        FakeHost host = new FakeHost();
+        CoreUtils.indexHost = host;
+        Settings.trialDays = pastDays(28);
+        Settings.Save();
+
+        Assert.True(Settings.checkTrialDays());
+        Assert.True(Settings.checkTrialDays());
+        Assert.Equal(new[] { 2 }, host.reminders);
+        Settings.trialDays.Clear();
+        Settings.PartialLoad();
+        Assert.Equal(29, Settings.trialDays.Count);
+        Assert.Contains("Trial version: 1 day left", CoreUtils.getAboutText());
+
+        Settings.trialDays = pastDays(30);
+        Settings.Save();
+        Assert.False(Settings.checkTrialDays());
+        Assert.Equal(new[] { 2, 0 }, host.reminders);
+        Assert.Equal(30, Settings.trialDays.Count);
+    }
+
+    [Fact]
+    public void ReadLicenseRefusesEmptyAndForgedKeys()
+    {
+        string name = "", serial = "", errorMsg = "x";
+        Assert.False(Licensing.readLicense("", ref name, ref serial, ref errorMsg));
+        Assert.Equal("", errorMsg);
+
+        Assert.False(Licensing.readLicense("Jane Doe|12345", ref name, ref serial, ref errorMsg));
+        Assert.Contains("format", errorMsg);
+
+        string forged = "Jane Doe|12345|" + Convert.ToBase64String(new byte[256]);
+        Assert.False(Licensing.readLicense(forged, ref name, ref serial, ref errorMsg));
+        Assert.Contains("signature", errorMsg);
+        Settings.key = forged;
+        Assert.False(Settings.isLicensed);
+    }
+}
