@@ -189,6 +189,26 @@ namespace ESSInterfaces
         void close();
     }
 
+    public interface IDialogHost
+    {
+        void ShowDialog(Form form);
+    }
+
+    /// <summary>
+    /// What the back end reaches its client through (RpcHost in 001).
+    /// </summary>
+    public interface IHost
+    {
+        ISearchView View { get; }
+        IIdeController Ide { get; }
+        IMessageBox Messages { get; }
+        IPrompts Prompts { get; }
+        IDialogHost Dialogs { get; }
+        IDialogView DialogView { get; }
+        IProgressView Progress { get; }
+        ICrashView Crash { get; }
+    }
+
     public interface IProgressView
     {
         void Begin(string title);
