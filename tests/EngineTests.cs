@@ -1,0 +1,251 @@
+using ESSInterfaces;
+
+namespace PelneLin.Tests;
+
+/// <summary>
+/// Records an index's statuses and waits for them.
+/// </summary>
+public sealed class StatusRecorder : IIndexStatusListener
+{
+    public readonly List<SearchFormStatusText> statuses = new();
+
+    public void setIndexStatus(string indexId, SearchFormStatusText whichText, int textArg1, int tipArg1, int tipArg2)
+    {
+        lock (statuses)
+            statuses.Add(whichText);
+    }
+
+    public void updatePartialResultsWarning()
+    {
+    }
+
+    public static void waitUntil(Func<bool> condition)
+    {
+        var deadline = DateTime.UtcNow.AddSeconds(20);
+        while (!condition())
+        {
+            Assert.True(DateTime.UtcNow < deadline, "timed out");
+            Thread.Sleep(50);
+        }
+    }
+
+    public void waitReady()
+    {
+        waitUntil(() => { lock (statuses) return statuses.Count > 0 && statuses[^1] == SearchFormStatusText.READY; });
+    }
+}
+
+/// <summary>
+/// A folder of source files and an index built over it.
+/// </summary>
+public sealed class EngineFixture : IDisposable
+{
+    public readonly string folder = Path.Combine(Path.GetTempPath(), "engine-" + Guid.NewGuid().ToString("N"));
+    public string root => Path.Combine(folder, "src");
+    public string indexPathname => Path.Combine(folder, "test.idx");
+    public readonly StatusRecorder recorder = new();
+    public CompositeIndex index;
+
+    public EngineFixture()
+    {
+        write("a.cs", "// Alpha comment mentions beta\nclass Alpha { string s = \"gamma delta\"; }\nint getValue(int x) { return x; }\nAlpha GetValue;\n");
+        write("b.txt", "beta gamma\nfoo bar baz\n");
+        write("sub/c.cs", "delta epsilon\ngamma  x delta\n");
+        File.WriteAllBytes(Path.Combine(root, "bin.dat"), new byte[] { 65, 0, 66 });
+        index = new CompositeIndex(open(recorder));
+    }
+
+    public void write(string name, string text)
+    {
+        string pathname = Path.Combine(root, name);
+        Directory.CreateDirectory(Path.GetDirectoryName(pathname)!);
+        File.WriteAllText(pathname, text);
+    }
+
+    public Index open(StatusRecorder listener)
+    {
+        if (!Directory.Exists(indexPathname))
+            Index.createIndex(indexPathname, root, "").Wait();
+        var index = new Index();
+        index.InitAsync(listener, new SolutionIndex(indexPathname, false, "", ""), WriterMode.None).Wait();
+        if (!index.isReadOnly())
+            listener.waitReady();
+        return index;
+    }
+
+    public ESSHitCollector search(string query, bool phrase = false, bool caseSensitive = false, bool loose = false, bool fuzzy = false, bool grep = false, ResultsSortOrder order = ResultsSortOrder.ALPHABETICAL_BY_PATH)
+    {
+        string warning = "";
+        int records = 0;
+        return index.compositeSearch(0, query, "", grep, order, new ESSQueryParser(phrase, caseSensitive, loose, fuzzy), ref warning, ref records)!;
+    }
+
+    /// <summary>
+    /// Each row as "file(line):hit text".
+    /// </summary>
+    public List<string> rows(ESSHitCollector hits)
+    {
+        var list = new List<string>();
+        for (int i = 0; i < hits.length(); i++)
+        {
+            Result r = Searcher.buildVirtualItem(hits, i, 0, true, 1, false, new(), new());
+            string hit = r.columnValues[Cols.HIT];
+            list.Add(r.columnValues[Cols.FILE] + "(" + r.columnValues[Cols.LINE] + "):" + (hit == "" ? "" : hit.Substring(r.matchStartChar, r.matchEndChar - r.matchStartChar)));
+        }
+        return list;
+    }
+
+    public List<string> find(string query, bool phrase = false, bool caseSensitive = false, bool loose = false, bool fuzzy = false)
+    {
+        return rows(search(query, phrase, caseSensitive, loose, fuzzy));
+    }
+
+    public void Dispose()
+    {
+        index.stopIndexing();
+        index.closeSearcher();
+        Directory.Delete(folder, true);
+    }
+}
+
+public class EngineTests : IClassFixture<EngineFixture>
+{
+    private readonly EngineFixture f;
+
+    public EngineTests(EngineFixture fixture)
+    {
+        f = fixture;
+    }
+
+    [Fact]
+    public void QueryLanguageFindsWordsPhrasesAndVariants()
+    {
+        Assert.Equal(new[] { "a.cs(1):Alpha", "a.cs(2):Alpha", "a.cs(4):Alpha" }, f.find("alpha"));
+        Assert.Empty(f.find("alpha", caseSensitive: true));
+        Assert.Equal(3, f.find("Alpha", caseSensitive: true).Count);
+        Assert.Equal(new[] { "a.cs(2):gamma", "a.cs(2):delta", "c.cs(1):delta", "c.cs(2):gamma", "c.cs(2):delta" }, f.find("gamma delta"));
+        Assert.Equal(new[] { "a.cs(2):gamma delta" }, f.find("\"gamma delta\""));
+        Assert.Equal(new[] { "a.cs(2):gamma delta" }, f.find("gamma delta", phrase: true));
+        Assert.Equal(new[] { "a.cs(2):gamma delta", "c.cs(2):gamma  x delta" }, f.find("\"gamma delta\"", loose: true));
+        Assert.Equal(new[] { "a.cs(3):getValue", "a.cs(4):GetValue" }, f.find("get*e"));
+        Assert.Equal(new[] { "a.cs(3):getValue(" }, f.find("getValue("));
+        Assert.Equal(3, f.find("gamna", fuzzy: true).Count);
+        Assert.Empty(f.find("gamna"));
+        Assert.Equal(new[] { "b.txt(1):gamma" }, f.find("gamma -delta"));
+        Assert.Empty(f.find("nothinglikethis"));
+    }
+
+    [Fact]
+    public void FiltersAndTheirInversesNarrowTheFiles()
+    {
+        Assert.Equal(new[] { "b.txt(1):gamma" }, f.find("gamma file:b.txt"));
+        Assert.Equal(new[] { "a.cs(2):gamma", "c.cs(2):gamma" }, f.find("gamma -file:b.*"));
+        Assert.Equal(new[] { "a.cs(2):gamma", "c.cs(2):gamma" }, f.find("gamma ext:cs"));
+        Assert.Equal(new[] { "c.cs(2):gamma" }, f.find("gamma dir:sub"));
+        Assert.Equal(new[] { "a.cs(2):gamma", "b.txt(1):gamma" }, f.find("gamma -dir:sub"));
+        Assert.Equal(new[] { "a.cs(1):beta" }, f.find("beta in:comment"));
+        Assert.Equal(new[] { "b.txt(1):beta" }, f.find("beta -in:comment"));
+        Assert.Equal(new[] { "a.cs(2):gamma" }, f.find("gamma in:string"));
+        ESSHitCollector files = f.search("ext:.cs");
+        Assert.True(files.isIgnoringPositions());
+        Assert.Equal(new[] { "a.cs", "c.cs" }, Enumerable.Range(0, files.length()).Select(i => Path.GetFileName(files.path(i))));
+        Assert.Equal(0, f.search("file:bin.dat").length());
+        Assert.True(ESSQueryParser.containsFilter("x -ext:cs"));
+        Assert.False(ESSQueryParser.containsFilter("x ext"));
+    }
+
+    [Fact]
+    public void SortOrdersAndGrepRows()
+    {
+        List<string> files(ResultsSortOrder order) => f.rows(f.search("gamma", order: order)).Select(r => r.Split('(')[0]).ToList();
+        Assert.Equal(new[] { "a.cs", "b.txt", "c.cs" }, files(ResultsSortOrder.ALPHABETICAL_BY_PATH));
+        Assert.Equal(new[] { "c.cs", "b.txt", "a.cs" }, files(ResultsSortOrder.REVERSE_ALPHABETICAL_BY_PATH));
+        Assert.Equal(new[] { "c.cs", "b.txt", "a.cs" }, files(ResultsSortOrder.REVERSE_ALPHABETICAL_BY_FILENAME));
+        Assert.Equal(new[] { "b.txt", "c.cs", "a.cs" }, files(ResultsSortOrder.REVERSE_ALPHABETICAL_BY_EXTENSION));
+
+        ESSHitCollector grep = f.search("gamma delta", grep: true);
+        Assert.Equal(3, grep.length());
+        Assert.Equal(5, grep.totalHitCount());
+        Assert.Equal(2, grep.numDocs());
+        Assert.Equal(new[] { 2, 1, 2 }, Enumerable.Range(0, 3).Select(i => grep.positions(i).Count));
+        Assert.True(grep.isFirstForFile(1) && !grep.isFirstForFile(2) && grep.isFirstForFolder(1));
+        grep.delete(1, wholeFile: true, wholeFolder: false);
+        Assert.Equal(1, grep.length());
+        Assert.Equal(2, grep.totalHitCount());
+    }
+
+    [Fact]
+    public void ResultsShowTheHitLineSnippetAndExport()
+    {
+        ESSHitCollector hits = f.search("getValue", caseSensitive: true);
+        Result r = Searcher.buildVirtualItem(hits, 0, 0, true, 1, false, new(), new());
+        Assert.Equal(new[] { f.root, "a.cs", "3", "int getValue(int x) { return x; }" }, r.columnValues);
+        Assert.Equal((3, 4, 12, true), (r.lineNumber, r.matchStartChar, r.matchEndChar, r.hasLocation()));
+        string text = File.ReadAllText(Path.Combine(f.root, "a.cs"));
+        Assert.Equal("getValue", text.Substring(r.sourceStartChar, r.sourceEndChar - r.sourceStartChar));
+        var snippet = Newtonsoft.Json.Linq.JObject.Parse(r.toSnippetJson(0, true));
+        Assert.Equal(new[] { 2, 3, 4 }, snippet["lines"]!.Select(l => (int)l["n"]!));
+        Assert.Equal((3, 4, 12), ((int)snippet["hitLine"]!, (int)snippet["hitStart"]!, (int)snippet["hitEnd"]!));
+
+        Result across = Searcher.buildVirtualItem(f.search("\"gamma foo\""), 0, 0, true, 0, false, new(), new());
+        Assert.Equal("beta gamma" + Constants.newlineMarker, across.columnValues[Cols.HIT]);
+
+        var output = new StringWriter();
+        Searcher.doExportBatch(f.search("alpha"), output, "<file>(<line>)\\t<hit>", false, 0, 1, 5, new(), new());
+        Assert.Equal("a.cs(2)\tclass Alpha { string s = \"gamma delta\"; }\na.cs(4)\tAlpha GetValue;\n", output.ToString().Replace("\r\n", "\n"));
+    }
+
+    [Fact]
+    public void SuggestionsComeFromTheFieldMostFrequentFirst()
+    {
+        List<string> suggest(string key, string field) => f.index.buildSuggestions(new SuggestRequest { suggestKey = key, suggestField = field }, new ManualResetEvent(false));
+        Assert.Equal(new[] { "3 gamma" }, suggest("GAM", ""));
+        Assert.Equal(new[] { "1 GetValue", "1 getValue" }, suggest("getv", ""));
+        Assert.Equal(new[] { "1 a.cs" }, suggest("a", "file"));
+        Assert.Equal(new[] { "2 .cs" }, suggest("c", "ext"));
+        Assert.Equal(new[] { "1 sub" }, suggest("s", "dir"));
+        f.index.closeSuggestThreadReader();
+    }
+}
+
+public class IndexLifeTests
+{
+    [Fact]
+    public void IndexBuildsFollowsChangesAndIsSharedReadOnly()
+    {
+        var f = new EngineFixture();
+        try
+        {
+            List<SearchFormStatusText> seen;
+            lock (f.recorder.statuses)
+                seen = f.recorder.statuses.Distinct().ToList();
+            Assert.Equal(new[] { SearchFormStatusText.SCANNING, SearchFormStatusText.UPDATING, SearchFormStatusText.READY }, seen);
+            Assert.False(f.index.isntYetBuilt());
+
+            f.write("new.cs", "fresh words");
+            StatusRecorder.waitUntil(() => f.find("fresh").Count == 1);
+            ESSHitCollector before = f.search("fresh");
+            f.write("new.cs", "changed words here");
+            StatusRecorder.waitUntil(() => f.find("fresh").Count == 0 && f.find("changed").Count == 1);
+            Assert.False(Searcher.buildVirtualItem(before, 0, 0, true, 0, false, new(), new()).hasLocation());
+            File.Delete(Path.Combine(f.root, "new.cs"));
+            StatusRecorder.waitUntil(() => f.find("changed").Count == 0);
+
+            var second = new CompositeIndex(f.open(new StatusRecorder()));
+            Assert.True(second.primaryIndex()!.openedReadOnly());
+            Assert.True(second.allIndexesAreReadOnly());
+            string warning = "";
+            int records = 0;
+            Assert.Equal(3, second.compositeSearch(0, "gamma", "", false, ResultsSortOrder.ALPHABETICAL_BY_PATH, new ESSQueryParser(false, false, false, false), ref warning, ref records)!.length());
+
+            f.index.closeIndex(0);
+            second.onIndexTimer();
+            Assert.False(second.primaryIndex()!.openedReadOnly());
+            f.index = second;
+        }
+        finally
+        {
+            f.Dispose();
+        }
+    }
+}
