@@ -66,6 +66,8 @@ public sealed class EngineFixture : IDisposable
     {
         if (!Directory.Exists(indexPathname))
             Index.createIndex(indexPathname, root, "").Wait();
+        // Statuses then come straight from the indexer thread, in order.
+        SynchronizationContext.SetSynchronizationContext(null);
         var index = new Index();
         index.InitAsync(listener, new SolutionIndex(indexPathname, false, "", ""), WriterMode.None).Wait();
         if (!index.isReadOnly())
@@ -211,6 +213,25 @@ public class EngineTests : IClassFixture<EngineFixture>
 public class IndexLifeTests
 {
     [Fact]
+    public async Task JobQueueAndFolderOperations()
+    {
+        var queue = new JobQueue();
+        queue.Enqueue("a", JobQueue.EnqueueAt.LAST);
+        queue.Enqueue("b", JobQueue.EnqueueAt.LAST);
+        queue.Enqueue("a", JobQueue.EnqueueAt.LAST);
+        queue.Enqueue("b", JobQueue.EnqueueAt.NEXT);
+        Assert.Equal(new[] { "b", "a", null }, new[] { queue.Dequeue(0), queue.Dequeue(0), queue.Dequeue(0) });
+
+        string folder = Path.Combine(Path.GetTempPath(), "eo-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(Path.Combine(folder, "x.idx", "_index"));
+        Directory.CreateDirectory(Path.Combine(folder, "to"));
+        Assert.Null(await EOUtils.MoveDirectory(Path.Combine(folder, "x.idx"), Path.Combine(folder, "to")));
+        Assert.True(Directory.Exists(Path.Combine(folder, "to", "x.idx", "_index")));
+        Assert.Null(await EOUtils.DeleteDirectory(folder));
+        Assert.NotNull(await EOUtils.DeleteDirectory(folder));
+    }
+
+    [Fact]
     public void IndexBuildsFollowsChangesAndIsSharedReadOnly()
     {
         var f = new EngineFixture();
@@ -237,6 +258,14 @@ public class IndexLifeTests
             string warning = "";
             int records = 0;
             Assert.Equal(3, second.compositeSearch(0, "gamma", "", false, ResultsSortOrder.ALPHABETICAL_BY_PATH, new ESSQueryParser(false, false, false, false), ref warning, ref records)!.length());
+
+            Index primary = f.index.primaryIndex()!;
+            primary.onNewIndexProperties(primary._roots, new string[0], false, new[] { "su?" }, false, f.root, "R:");
+            StatusRecorder.waitUntil(() => f.find("epsilon").Count == 0);
+            Assert.Equal(new[] { "su?" }, IndexSettings.load(Path.Combine(f.indexPathname, "settings.xml")).exclusions);
+            ESSHitCollector mapped = f.search("alpha");
+            Assert.StartsWith("R:", mapped.path(0));
+            Assert.Equal(Path.Combine(f.root, "a.cs"), primary.removePrefixMapping(mapped.path(0)));
 
             f.index.closeIndex(0);
             second.onIndexTimer();

@@ -46,18 +46,18 @@ namespace PelneLin
         /// Makes a new empty index whose one root is rootDirectory and records it among the known
         /// indexes. It is built when it is first opened for updating.
         /// </summary>
-        public static Task createIndex(string indexPathname, string rootDirectory, string solutionPathname)
+        public static async Task createIndex(string indexPathname, string rootDirectory, string solutionPathname)
         {
-            return Task.Run(() =>
+            await Task.Run(() =>
             {
                 System.IO.Directory.CreateDirectory(Path.Combine(indexPathname, "_index"));
                 File.WriteAllLines(Path.Combine(indexPathname, "roots.txt"), new[] { rootDirectory });
                 new IndexSettings().save(Path.Combine(indexPathname, "settings.xml"));
-                _log.Info("Created index " + indexPathname + " for " + solutionPathname);
-                Settings.PartialLoad();
-                Settings.ensureInAllIndexes(indexPathname);
-                Settings.Save();
             });
+            _log.Info("Created index " + indexPathname + " for " + solutionPathname);
+            Settings.PartialLoad();
+            Settings.ensureInAllIndexes(indexPathname);
+            Settings.Save();
         }
 
         /// <summary>
@@ -130,7 +130,7 @@ namespace PelneLin
         {
             lock (_lock)
             {
-                if (_directory == null)
+                if (_directory == null || _stopped)
                     return false;
                 try
                 {
@@ -294,8 +294,7 @@ namespace PelneLin
         /// </summary>
         public void closeSearcher()
         {
-            if (_writer != null)
-                stopIndexing();
+            stopIndexing();
             lock (_lock)
             {
                 _reader?.DecRef();
