@@ -65,13 +65,15 @@ namespace PelneLin
         /// <summary>
         /// Fills queryParts with the parts of text (trimmed); hasWords tells whether there are
         /// words or phrases to find, hasFilters whether there are filters, and warning why a part
-        /// could not be taken as typed ("" when all could). The object parameters are unused:
-        /// the only caller passes null for them.
+        /// could not be taken as typed ("" when all could). Word parts get defaultField as their
+        /// field. The object parameters are unused: the only caller passes null for them.
         /// </summary>
         public void parse(object? unused1, object? unused2, string text, string defaultField, object? unused5, object? unused6, object? unused7, object? unused8, List<ESSQueryPart> queryParts, ref bool hasWords, ref bool hasFilters, ref string warning)
         {
             warning = "";
             queryParts.AddRange(split(text, ref warning));
+            foreach (ESSQueryPart part in queryParts.Where(p => p.type == ESSQueryPartType.word || p.type == ESSQueryPartType.negative))
+                part.field = defaultField;
             hasWords = queryParts.Any(p => p.type == ESSQueryPartType.word);
             hasFilters = queryParts.Any(p => p.type == ESSQueryPartType.filter || p.type == ESSQueryPartType.filter_inverse);
         }
