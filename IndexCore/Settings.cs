@@ -230,5 +230,39 @@ namespace PelneLin
             string pathKey = CoreUtils.PathKey(indexPathname);
             return entries.Find(e => CoreUtils.PathKey(e.properties.indexPathname) == pathKey);
         }
+
+        /// <summary>
+        /// Fills the index list of OpenIndex and ManageIndex: a row per known index (Location, Name,
+        /// Open?, Roots, Used by) whose text contains the filter (given lower-cased), with the given
+        /// index selected.
+        /// </summary>
+        public static void populateIndexList(string filter, CompositeIndex currentIndex, ListView listView, string? indexPathnameToSelect)
+        {
+            listView.BeginUpdate();
+            listView.Items.Clear();
+            foreach (string indexPathname in allIndexes)
+            {
+                string pathKey = CoreUtils.PathKey(indexPathname);
+                string rootsPathname = Path.Combine(indexPathname, "roots.txt");
+                string roots = CoreUtils.FileExists(rootsPathname) ? string.Join("; ", File.ReadAllLines(rootsPathname).Where(line => line != "")) : "";
+                IEnumerable<string> usedBy = solutions.Where(p => CoreUtils.PathKey(p.Value.indexPathname) == pathKey).Select(p => p.Key)
+                    .Concat(secondaryIndexes.Where(p => findSecondaryIndexEntry(p.Value, indexPathname) != null).Select(p => p.Key));
+                string[] columns =
+                {
+                    Path.GetDirectoryName(indexPathname) ?? "",
+                    Path.GetFileName(indexPathname),
+                    currentIndex != null && currentIndex.findIndex(indexPathname) >= 0 ? "Yes" : "",
+                    roots,
+                    string.Join(" : ", usedBy.Distinct()),
+                };
+                if (columns.Any(column => column.ToLowerInvariant().Contains(filter)))
+                {
+                    ListViewItem item = new ListViewItem(columns);
+                    listView.Items.Add(item);
+                    item.Selected = indexPathnameToSelect != null && CoreUtils.PathKey(indexPathnameToSelect) == pathKey;
+                }
+            }
+            listView.EndUpdate();
+        }
     }
 }

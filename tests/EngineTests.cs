@@ -48,6 +48,7 @@ public sealed class EngineFixture : IDisposable
 
     public EngineFixture()
     {
+        TestSettings.UseTempFolder();
         write("a.cs", "// Alpha comment mentions beta\nclass Alpha { string s = \"gamma delta\"; }\nint getValue(int x) { return x; }\nAlpha GetValue;\n");
         write("b.txt", "beta gamma\nfoo bar baz\n");
         write("sub/c.cs", "delta epsilon\ngamma  x delta\n");

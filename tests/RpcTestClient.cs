@@ -29,9 +29,7 @@ internal sealed class RpcTestClient : IDisposable
 
     public RpcTestClient()
     {
-        string folder = Directory.CreateTempSubdirectory("PelneLinTest").FullName;
-        Settings.settingsFolder = folder;
-        Settings.settingsPathname = Path.Combine(folder, "settings.json");
+        TestSettings.UseTempFolder();
         (Stream backEnd, Stream client) = FullDuplexStream.CreatePair();
         _stream = client;
         JsonRpc rpc = new JsonRpc(backEnd, backEnd);

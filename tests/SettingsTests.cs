@@ -5,12 +5,10 @@ namespace PelneLin.Tests;
 [Collection("Settings")]
 public class SettingsTests : IDisposable
 {
-    private readonly string folder = Path.Combine(Path.GetTempPath(), "PelneLinSettings" + Guid.NewGuid().ToString("N"));
+    private readonly string folder = TestSettings.UseTempFolder();
 
     public SettingsTests()
     {
-        Settings.settingsFolder = Directory.CreateDirectory(folder).FullName;
-        Settings.settingsPathname = Path.Combine(folder, "settings.json");
         Settings.key = "";
         Settings.trialDays = new List<string>();
     }

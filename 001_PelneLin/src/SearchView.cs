@@ -168,12 +168,11 @@ class RpcSearchView : ISearchView
 
     public void setSortOrder(ResultsSortOrder sortOrder)
     {
-        // Splits before each inner capital letter, so a value named like FileAscending gives the
-        // field "File" and the direction "Ascending". The enum name must have at least two
-        // capitalised words, or split[1] throws.
-        var split = Regex.Split(sortOrder.ToString(), @"(?<!^)(?=[A-Z])");
-        var field = split[0];
-        var direction = split[1];
+        // A value named like REVERSE_ALPHABETICAL_BY_PATH gives the field "PATH" and the
+        // direction "Descending"; one without REVERSE_ gives "Ascending".
+        var split = sortOrder.ToString().Split("_BY_");
+        var field = split[1];
+        var direction = split[0].StartsWith("REVERSE") ? "Descending" : "Ascending";
         Page("setSortOrder", field, direction);
     }
 

@@ -1,3 +1,4 @@
+using ESSQueryParsing;
 using Lucene.Net.Index;
 using Lucene.Net.Util;
 

@@ -1,3 +1,4 @@
+using ESSQueryParsing;
 using System.Text.RegularExpressions;
 
 namespace PelneLin

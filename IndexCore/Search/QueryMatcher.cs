@@ -5,8 +5,10 @@ using Lucene.Net.Index;
 using Lucene.Net.Search;
 using Lucene.Net.Util;
 using Lucene.Net.Util.Automaton;
+using PelneLin;
+using Index = PelneLin.Index;
 
-namespace PelneLin
+namespace ESSQueryParsing
 {
     /// <summary>
     /// A hit: its character offsets in the file and the line (1-based) it starts on.

@@ -1,3 +1,4 @@
+using ESSQueryParsing;
 namespace PelneLin
 {
     /// <summary>
