@@ -3,7 +3,6 @@ using System.Text;
 using Nerdbank.Streams;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using StreamJsonRpc;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
@@ -27,17 +26,21 @@ internal sealed class RpcTestClient : IDisposable
     /// </summary>
     public readonly ConcurrentDictionary<string, ConcurrentQueue<string?>> answers = new();
 
-    public RpcTestClient()
+    /// <summary>
+    /// A new back end, joined as Main joins it, with settings in a new folder; a client kind
+    /// connects it.
+    /// </summary>
+    public RpcTestClient(string? clientKind = "vscode")
     {
         TestSettings.UseTempFolder();
         (Stream backEnd, Stream client) = FullDuplexStream.CreatePair();
         _stream = client;
-        JsonRpc rpc = new JsonRpc(backEnd, backEnd);
-        RpcHost host = new RpcHost(rpc);
-        Utils.SetHost(host);
-        host.RegisterDialogTargets();
-        rpc.StartListening();
+        Program.Start(backEnd, backEnd);
         _ = Task.Run(readLoop);
+        if (clientKind != null)
+        {
+            Call("onClientConnectedAsync", clientKind).Wait();
+        }
     }
 
     public void Answer(string kind, string? answer)
@@ -194,8 +197,12 @@ internal sealed class RpcTestClient : IDisposable
         }
     }
 
+    /// <summary>
+    /// Closes the workspace, so that its indexes stop, and the connection.
+    /// </summary>
     public void Dispose()
     {
+        Call("onSolutionClosedAsync").Wait();
         _stream.Dispose();
     }
 }
