@@ -15,7 +15,7 @@ namespace PelneLin
         /// "PelneLin" under the user's application data folder ($XDG_CONFIG_HOME or ~/.config on
         /// Linux); the history files and the log are kept there too.
         /// </summary>
-        public static string settingsFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), Constants.ESS);
+        public static string settingsFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.DoNotVerify), Constants.ESS);
         public static string settingsPathname = Path.Combine(settingsFolder, "settings.json");
 
         public const string DEFAULT_EXPORT_FORMAT = "<folder>\\<file>(<line>): <hit>";
@@ -94,7 +94,7 @@ namespace PelneLin
         /// <summary>
         /// Where new indexes go when no other folder is given or it is missing.
         /// </summary>
-        public static string defaultNewIndexDir => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), Constants.ESS, "Indexes");
+        public static string defaultNewIndexDir => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.DoNotVerify), Constants.ESS, "Indexes");
 
         public static bool isLicensed => readLicense(out _);
 
