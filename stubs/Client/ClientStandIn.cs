@@ -164,9 +164,9 @@ namespace Stubs
             if (message["method"] is JToken method)
             {
                 JToken parameters = message["params"] ?? JValue.CreateNull();
-                print(method + " " + parameters.ToString(Formatting.None));
                 if ((string?)method == "showDialog" && ((parameters as JArray)?.FirstOrDefault() ?? parameters) is JObject argument && argument["form"] is JObject form)
                     lock (_lock) _form = form;
+                print(method + " " + parameters.ToString(Formatting.None));
                 if (id != null)
                     answer(id, (string)method!);
             }
