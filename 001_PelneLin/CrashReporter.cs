@@ -74,10 +74,12 @@ namespace PelneLin
         public void ShowCrashDialog_Indexer(Exception e, Action<bool> keepGoing)
         {
             Program._log.Error("Indexer exception", e);
+            string threadName = Thread.CurrentThread.Name ?? "";
+            StackTrace parentStack = new StackTrace();
             Program.synchronizationContext.Post(_ =>
             {
                 IndexExceptionForm form = new IndexExceptionForm();
-                form.errorDetailsTextBox.Text = CoreUtils.buildCrashDump(form, Thread.CurrentThread.Name ?? "", e, new StackTrace(), "").Replace("\r", "").Replace("\n", "\r\n");
+                form.errorDetailsTextBox.Text = CoreUtils.buildCrashDump(form, threadName, e, parentStack, "").Replace("\r", "").Replace("\n", "\r\n");
                 Utils.ShowModalDialog(form, async (DialogResult result) =>
                 {
                     if (result == DialogResult.Yes)
