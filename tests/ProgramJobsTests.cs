@@ -186,27 +186,13 @@ public class ProgramJobsTests
             client.Received.Where(r => r.method == "openExternal").Select(r => (string)r.args[0]!["url"]!));
     }
 
-    /// <summary>
-    /// The crash dialog's HttpClient keeps the proxy object it first met, so a proxy already set is
-    /// pointed at the new server rather than replaced; a new one follows later replacements.
-    /// </summary>
-    private sealed class FollowingProxy(Uri address) : IWebProxy
-    {
-        public ICredentials? Credentials { get; set; }
-        public Uri GetProxy(Uri destination) => HttpClient.DefaultProxy is WebProxy replacement ? replacement.Address! : address;
-        public bool IsBypassed(Uri host) => false;
-    }
-
     [Fact]
     public async Task TheCrashQuerysDialogSendsItsReportToTheCrashReportServer()
     {
         string folder = Directory.CreateTempSubdirectory("PelneLinCrashReports").FullName;
         Stubs.CrashReportServer server = new Stubs.CrashReportServer(folder);
-        Uri address = new Uri("http://127.0.0.1:" + server.Start(0));
-        if (HttpClient.DefaultProxy is WebProxy proxy)
-            proxy.Address = address;
-        else
-            HttpClient.DefaultProxy = new FollowingProxy(address);
+        // The crash dialog's HttpClient takes the proxy when it first sends; only this test sends.
+        HttpClient.DefaultProxy = new WebProxy("http://127.0.0.1:" + server.Start(0));
         try
         {
             using RpcTestClient client = new RpcTestClient();
