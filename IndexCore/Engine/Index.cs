@@ -36,7 +36,7 @@ namespace PelneLin
         private volatile bool _stopped;
         private IIndexStatusListener? _listener;
         private SynchronizationContext? _context;
-        private (SearchFormStatusText text, int textArg1, int tipArg1, int tipArg2) _status = (SearchFormStatusText.READY, 0, 0, 0);
+        private (SearchFormStatusText text, int textArg1, int tipArg1, int tipArg2) _status = (SearchFormStatusText.SCANNING, 0, 0, 0);
 
         private string rootsPathname => Path.Combine(_pathname, "roots.txt");
         private string settingsPathname => Path.Combine(_pathname, "settings.xml");
