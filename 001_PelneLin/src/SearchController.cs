@@ -1467,7 +1467,7 @@ namespace PelneLin
 			if (scopeFilterStartRE.IsMatch(queryBeforeCaret))
 			{
 				// Don't propose that the scope goes into a phrase:
-				bool inQuotes = queryBeforeCaret.Split('"').Length % 2 == 1;
+				bool inQuotes = queryBeforeCaret.Split('"').Length % 2 == 0;
 				if (!inQuotes)
 				{
 					request.suggestTokenStart = caretPos + prefixCharsRemoved;
