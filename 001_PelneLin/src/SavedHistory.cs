@@ -36,7 +36,7 @@ namespace PelneLin
         public bool isPhrase = Settings.isPhrase;
         public bool isLoose = Settings.isLoose;
         public bool isFuzzy = Settings.isFuzzy;
-        public ResultsSortOrder sortDirection;
+        public ResultsSortOrder sortDirection = Settings.sortOrder;
         public bool isLocked = false;
         public string numHitsText = "";
         public string warningMessage = "";
