@@ -262,9 +262,11 @@ public class SearchJobsTests
         await w.Send("onHistoryForward");
         Assert.Equal("beta", (string)w.client.PageMessages().Last(m => (string)m[0]! == "setQuery")[1]!);
 
+        await w.Results(() => w.Send("onSortOrderChanged", ResultsSortOrder.REVERSE_ALPHABETICAL_BY_PATH));
         await w.Send("onQueryChanged", "epsilon", 7, false);
         Assert.Equal(new[] { "c.cs(1):epsilon" }, await w.Results(() => w.Send("onSearch", true)));
         Assert.Equal(new JArray("appendTab", "epsilon"), await w.WaitPage("appendTab"));
+        Assert.Equal("cba", await w.Files(() => w.Search("gamma")));
         await w.Send("onRenameTab", 1, "mine");
         await w.Send("onTabOrderChanged", new[] { 1, 0 });
         Assert.Equal(2, (await w.Results(() => w.Send("onSelectTab", 1))).Count);
@@ -284,7 +286,7 @@ public class SearchJobsTests
         await w.Send("onHistoryBack");
         Assert.Equal("alpha", (string)(await w.WaitPage("setQuery", m => (string)m[1]! != "beta"))[1]!);
         await w.Send("onSelectTab", 0);
-        Assert.Equal("epsilon", (string)(await w.WaitPage("setQuery", m => (string)m[1]! != "beta" && (string)m[1]! != "alpha"))[1]!);
+        Assert.Equal("gamma", (string)(await w.WaitPage("setQuery", m => (string)m[1]! != "beta" && (string)m[1]! != "alpha"))[1]!);
     }
 
     [Fact]
@@ -373,28 +375,30 @@ public class SearchJobsTests
     public async Task GlobalAndLocalExclusionsChangeTheSettingsAndTheIndexFollows()
     {
         using SearchWorkspace w = await SearchWorkspace.OpenAsync();
-        async Task exclude(string message, int row, string expected)
+        async Task excluded(string message, string expected)
         {
-            await w.Search("gamma");
-            await w.Send("onSelectResult", row);
             await w.Send(message);
             Assert.Contains(expected + " has been added to the", (await w.client.WaitFor("showMessageBox"))[0]!.ToString());
         }
-        async Task waitFor(string files)
+        string status(JArray m) => (string)m[0]! == "setIndexStatus" ? (string)m[1]! : "";
+        async Task exclude(string message, int row, string expected, string files)
         {
-            for (int i = 0; i < 100 && await w.Files(() => w.Send("onSearch", false)) != files; i++)
-                await Task.Delay(100);
+            await w.Search("gamma");
+            await w.Send("onSelectResult", row);
+            await excluded(message, expected);
+            await w.client.WaitFor("pageMessage", _ => w.client.PageMessages().SkipWhile(m => status(m) is "" or "Ready").Any(m => status(m) == "Ready"));
             Assert.Equal(files, await w.Files(() => w.Send("onSearch", false)));
         }
 
-        await exclude("onExcludeGlobalFilename", 1, "b.txt");
+        await exclude("onExcludeGlobalFilename", 1, "b.txt", "ac");
         Assert.Contains("b.txt", Settings.exclusions);
-        await waitFor("ac");
-        await exclude("onExcludeLocalFolder", 1, "sub");
+        await exclude("onExcludeLocalFolder", 1, "sub", "a");
         Assert.Equal(new[] { "sub" }, Program.index.primaryIndex()!._settings.exclusions);
-        await waitFor("a");
-        await exclude("onExcludeLocalExtension", 0, "*.cs");
-        await exclude("onExcludeGlobalExtension", 0, "*.cs");
+        await w.Send("onSelectResult", 0);
+        await excluded("onExcludeLocalExtension", "*.cs");
+        w.client.Clear();
+        await excluded("onExcludeGlobalExtension", "*.cs");
+        Assert.Contains("*.cs", Settings.exclusions);
         Assert.Equal(new[] { "sub", "*.cs" }, IndexSettings.load(Path.Combine(Program.index.primaryIndexPathname(), "settings.xml")).exclusions);
     }
 
