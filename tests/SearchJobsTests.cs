@@ -15,7 +15,7 @@ internal sealed class SearchWorkspace : IDisposable
     public readonly RpcTestClient client;
     private readonly Dictionary<FieldInfo, object?> settings;
 
-    public SearchWorkspace(string clientKind)
+    private SearchWorkspace()
     {
         settings = typeof(Settings).GetFields(BindingFlags.Public | BindingFlags.Static).Where(f => !f.IsLiteral && !f.IsInitOnly).ToDictionary(f => f, f => f.GetValue(null));
         // Search options at their defaults, and a trial that has not begun.
@@ -25,12 +25,12 @@ internal sealed class SearchWorkspace : IDisposable
         write("b.txt", "beta gamma\nfoo bar baz\n");
         write("sub/c.cs", "delta epsilon\ngamma  x delta\n");
         write("PelneLin.autocreate", JsonConvert.SerializeObject(new { indexLocation = Path.Combine(folder, "indexes") }));
-        client = new RpcTestClient(clientKind);
+        client = new RpcTestClient();
     }
 
-    public static async Task<SearchWorkspace> OpenAsync(string clientKind = "vscode")
+    public static async Task<SearchWorkspace> OpenAsync()
     {
-        SearchWorkspace w = new SearchWorkspace(clientKind);
+        SearchWorkspace w = new SearchWorkspace();
         await w.client.Call("onSearchFormLoaded", false, "");
         await w.OpenAgainAsync();
         return w;
