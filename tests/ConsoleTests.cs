@@ -69,8 +69,8 @@ public class ConsoleTests : IDisposable
     [Fact]
     public void EndedTrialStopsTheSearch()
     {
-        Settings.trialDays = Enumerable.Range(1, Settings.TRIAL_DAYS).Select(d => DateTime.Today.AddDays(-d).ToString("yyyy-MM-dd")).ToList();
         using var engine = new EngineFixture();
+        Settings.trialDays = Enumerable.Range(1, Settings.TRIAL_DAYS).Select(d => DateTime.Today.AddDays(-d).ToString("yyyy-MM-dd")).ToList();
         Settings.Save();
         var (code, output, errors) = run(engine.indexPathname, "epsilon");
         Assert.Equal(2, code);

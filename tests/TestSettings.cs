@@ -3,8 +3,8 @@ namespace PelneLin.Tests;
 internal static class TestSettings
 {
     /// <summary>
-    /// Points the settings at a new empty folder and forgets the index lists that earlier tests
-    /// left in memory.
+    /// Points the settings at a new empty folder and forgets the index lists and trial days that
+    /// earlier tests left in memory.
     /// </summary>
     public static string UseTempFolder()
     {
@@ -14,6 +14,7 @@ internal static class TestSettings
         Settings.allIndexes = new List<string>();
         Settings.solutions = new Dictionary<string, SolutionIndex>();
         Settings.secondaryIndexes = new Dictionary<string, List<SecondaryIndexEntry>>();
+        Settings.trialDays = new List<string>();
         return folder;
     }
 }
