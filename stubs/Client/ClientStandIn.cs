@@ -82,7 +82,7 @@ namespace Stubs
                     sendEvent(controlId(rest), parts[0]);
                     break;
                 case "close":
-                    request("onDialogClosed", new JArray { new JArray(controls().Select(c => c["Id"]!.ToString())) });
+                    closeDialog();
                     break;
                 case "answer" when words[0] is "messagebox" or "input" or "folder" or "savefile":
                     lock (_lock)
@@ -167,6 +167,9 @@ namespace Stubs
                 if ((string?)method == "showDialog" && ((parameters as JArray)?.FirstOrDefault() ?? parameters) is JObject argument && argument["form"] is JObject form)
                     lock (_lock) _form = form;
                 print(method + " " + parameters.ToString(Formatting.None));
+                // A window the back end closes is closed, and the client says so, as the real one does.
+                if ((string?)method == "IDialogView.close")
+                    closeDialog();
                 if (id != null)
                     answer(id, (string)method!);
             }
@@ -199,6 +202,11 @@ namespace Stubs
                         : kind == "messagebox" ? "OK" : kind == "folder" ? "" : JValue.CreateNull();
             }
             send(reply);
+        }
+
+        private static void closeDialog()
+        {
+            request("onDialogClosed", new JArray { new JArray(controls().Select(c => c["Id"]!.ToString())) });
         }
 
         private static int request(string method, JArray parameters)
