@@ -1,0 +1,157 @@
+using Newtonsoft.Json.Linq;
+
+namespace PelneLin.Tests;
+
+/// <summary>
+/// The index jobs through the program as Program.Start joins it: workspaces opening with and
+/// without indexes, indexing, secondary indexes, the index dialogs and Manage indexes.
+/// </summary>
+public class IndexJobsTests
+{
+    /// <summary>
+    /// A new folder of source files (a.cs: alpha, lib/b.cs: gamma, notes.txt: alpha) and a
+    /// separate folder for indexes, made the default place for new ones.
+    /// </summary>
+    private static (string root, string indexes) Sources()
+    {
+        string root = Directory.CreateTempSubdirectory("ijws").FullName;
+        Directory.CreateDirectory(Path.Combine(root, "lib"));
+        File.WriteAllText(Path.Combine(root, "a.cs"), "class Alpha { int beta; }\n");
+        File.WriteAllText(Path.Combine(root, "lib", "b.cs"), "class Gamma { }\n");
+        File.WriteAllText(Path.Combine(root, "notes.txt"), "alpha notes\n");
+        string indexes = Directory.CreateTempSubdirectory("ijidx").FullName;
+        Settings.lastNewIndexDir = indexes;
+        Settings.Save();
+        return (root, indexes);
+    }
+
+    /// <summary>
+    /// An index of root made and recorded for the workspace ws, as an earlier run left it.
+    /// </summary>
+    private static async Task<string> Recorded(string ws, string root, string indexes, string name = "ws.idx")
+    {
+        string index = Path.Combine(indexes, name);
+        await Index.createIndex(index, root, ws);
+        Settings.solutions[ws] = new SolutionIndex(index, false, "", "");
+        Settings.Save();
+        return index;
+    }
+
+    private static bool IsStatus(JArray m, string text) => (string)m[0]! == "setIndexStatus" && ((string)m[1]!).StartsWith(text);
+
+    /// <summary>
+    /// Waits for the search page's index status to begin with text.
+    /// </summary>
+    private static Task Status(RpcTestClient c, string text) =>
+        c.WaitFor("pageMessage", a => IsStatus(JArray.Parse((string)a[0]!["message"]!), text));
+
+    /// <summary>
+    /// Opens ws, whose index is recorded, and waits until it is ready.
+    /// </summary>
+    private static async Task Open(RpcTestClient c, string ws)
+    {
+        c.Clear();
+        await c.Call("onSolutionOpenedAsync", ws);
+        await Status(c, "Ready");
+    }
+
+    /// <summary>
+    /// Searches as the search page does and gives the number of hits.
+    /// </summary>
+    private static async Task<int> Hits(RpcTestClient c, string query)
+    {
+        c.Clear();
+        await c.Call("onQueryChanged", query, query.Length, false);
+        await c.Call("onSearch", false, "");
+        JToken m = await c.WaitFor("pageMessage", a => ((string)a[0]!["message"]!).Contains("setShortHitsText") || ((string)a[0]!["message"]!).Contains("No hits"));
+        JArray page = JArray.Parse((string)m[0]!["message"]!);
+        return (string)page[0]! == "setShortHitsText" ? int.Parse(((string)page[1]!).Split(' ')[0]) : 0;
+    }
+
+    /// <summary>
+    /// Searches until the number of hits is n (changes reach the index in the background).
+    /// </summary>
+    private static async Task HitsBecome(RpcTestClient c, string query, int n)
+    {
+        for (DateTime end = DateTime.UtcNow.AddSeconds(15); await Hits(c, query) != n; await Task.Delay(100))
+            Assert.True(DateTime.UtcNow < end, query + " never gave " + n + " hits");
+    }
+
+    [Fact]
+    public async Task AWorkspaceWithARecordedIndexOpensIt()
+    {
+        using RpcTestClient c = new RpcTestClient();
+        (string root, string indexes) = Sources();
+        await Recorded(root, root, indexes);
+        await Open(c, root);
+        Assert.Equal(2, await Hits(c, "alpha"));
+    }
+
+    [Fact]
+    public async Task AnAutocreateFileCreatesAndBuildsTheIndexWithItsPatterns()
+    {
+        using RpcTestClient c = new RpcTestClient();
+        (string root, string indexes) = Sources();
+        File.WriteAllText(Path.Combine(root, "PelneLin.autocreate"), "{ indexLocation: '" + indexes + "', includeList: ['*.cs'], excludeList: ['lib'], ignoreGlobalInclusions: true }");
+        await Open(c, Path.Combine(root, "ws.sln"));
+        List<string> statuses = c.PageMessages().Where(m => (string)m[0]! == "setIndexStatus").Select(m => ((string)m[1]!).Split(' ')[0]).Distinct().ToList();
+        Assert.Equal(new[] { "Scanning", "Updating", "Ready" }, statuses.SkipWhile(s => s != "Scanning"));
+        Assert.True(Directory.Exists(Path.Combine(indexes, "Autocreate.idx")));
+        Assert.Equal(1, await Hits(c, "alpha"));
+        Assert.Equal(0, await Hits(c, "gamma"));
+    }
+
+    [Fact]
+    public async Task IndexingFollowsChangesAndRefreshes()
+    {
+        using RpcTestClient c = new RpcTestClient();
+        (string root, string indexes) = Sources();
+        await Recorded(root, root, indexes);
+        await Open(c, root);
+        string file = Path.Combine(root, "lib", "new.cs");
+        File.WriteAllText(file, "int fresh;");
+        await HitsBecome(c, "fresh", 1);
+        File.WriteAllText(file, "int changed;");
+        await HitsBecome(c, "changed", 1);
+        Assert.Equal(0, await Hits(c, "fresh"));
+        File.Delete(file);
+        await HitsBecome(c, "changed", 0);
+        foreach (string refresh in new[] { "onIndexRefreshAllFiles", "onIndexRefreshChangedFiles" })
+        {
+            c.Clear();
+            await c.Call(refresh, 0);
+            await Status(c, "Scanning");
+            await Status(c, "Ready");
+        }
+    }
+
+    [Fact]
+    public async Task ClosingAndMovingTheWorkspace()
+    {
+        using RpcTestClient c = new RpcTestClient();
+        (string root, string indexes) = Sources();
+        string ws = Path.Combine(root, "ws.sln");
+        string index = await Recorded(ws, root, indexes);
+        string other = await Recorded("", root, indexes, "other.idx");
+        Settings.secondaryIndexes[ws] = new() { new SecondaryIndexEntry(ws, other, false, "", "") };
+        Settings.Save();
+        await Open(c, ws);
+        Assert.Equal(2, Program.index.numIndexes());
+        c.Clear();
+        await c.Call("onSolutionClosedAsync");
+        await Status(c, "No index");
+        Index again = new Index();
+        await again.InitAsync(new StatusRecorder(), new SolutionIndex(index, false, "", ""), WriterMode.None);
+        Assert.False(again.openedReadOnly());
+        again.closeSearcher();
+
+        string moved = Path.Combine(root, "moved.sln");
+        await c.Call("onSolutionMovedAsync", ws, moved);
+        Settings.PartialLoad();
+        Assert.False(Settings.solutions.ContainsKey(ws));
+        Assert.Equal(index, Settings.solutions[moved].indexPathname);
+        Assert.Equal(moved, Settings.secondaryIndexes[moved].Single().solutionPathname);
+        await Open(c, moved);
+        Assert.Equal(2, Program.index.numIndexes());
+    }
+}
