@@ -154,4 +154,56 @@ public class IndexJobsTests
         await Open(c, moved);
         Assert.Equal(2, Program.index.numIndexes());
     }
+
+    [Fact]
+    public async Task AVsWorkspaceWithNoIndexShowsTheStartupFormAndCreatesOne()
+    {
+        using RpcTestClient c = new RpcTestClient(null);
+        (string root, string indexes) = Sources();
+        Settings.seenIntroPage = true;
+        Settings.Save();
+        await c.Call("onClientConnectedAsync", "vs");
+        await c.Call("onSolutionOpenedAsync", root);
+        await c.WaitFor("showDialog", a => (string)a[0]!["form"]!["Name"]! == "StartupForm");
+        await c.Event("createButton", "click");
+        await c.WaitFor("showDialog", a => (string)a[0]!["form"]!["Name"]! == "IndexProperties");
+        await c.Event("okButton", "click");
+        await Status(c, "Ready");
+        string index = Path.Combine(indexes, Path.GetFileName(root) + ".idx");
+        Assert.Equal(index, Settings.solutions[root].indexPathname);
+        Assert.Equal(new[] { root }, File.ReadAllLines(Path.Combine(index, "roots.txt")));
+        Assert.Equal(2, await Hits(c, "alpha"));
+    }
+
+    [Fact]
+    public async Task AnotherClientIsPromptedAndUsesAnExistingIndexOrDoesNotIndex()
+    {
+        using RpcTestClient c = new RpcTestClient();
+        (string root, string indexes) = Sources();
+        string index = await Recorded("", root, indexes);
+        string ws = Path.Combine(root, "ws.sln");
+        await c.Call("onSolutionOpenedAsync", ws);
+        Assert.Equal("ws.sln", (string)(await c.WaitFor("unindexedSolutionPrompt"))[0]!["solutionName"]!);
+        await c.Call("onUnindexedSolutionUseExistingAsync");
+        await c.WaitFor("showDialog", a => (string)a[0]!["form"]!["Name"]! == "OpenIndex");
+        await c.Event("indexesListView", "change", new() { ["indexesListView"] = "0" });
+        await c.Event("okButton", "click");
+        await Status(c, "Ready");
+        Assert.Equal(index, Settings.solutions[ws].indexPathname);
+        Assert.Equal(2, await Hits(c, "alpha"));
+
+        string other = Path.Combine(root, "other.sln");
+        c.Clear();
+        await c.Call("onSolutionOpenedAsync", other);
+        await c.WaitFor("unindexedSolutionPrompt");
+        await c.Call("onUnindexedSoltionDontIndexAsync");
+        Settings.PartialLoad();
+        Assert.Equal("Don't index", Settings.solutions[other].indexPathname);
+        await c.Call("onSolutionClosedAsync");
+        c.Clear();
+        await c.Call("onSolutionOpenedAsync", other);
+        Assert.DoesNotContain(c.Received, r => r.method == "unindexedSolutionPrompt" || r.method == "showDialog");
+        await c.Call("onSearch", false, "");
+        await c.WaitFor("pageMessage", a => ((string)a[0]!["message"]!).Contains("There is no index loaded"));
+    }
 }
