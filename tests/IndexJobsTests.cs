@@ -206,4 +206,102 @@ public class IndexJobsTests
         await c.Call("onSearch", false, "");
         await c.WaitFor("pageMessage", a => ((string)a[0]!["message"]!).Contains("There is no index loaded"));
     }
+
+    [Fact]
+    public async Task DisablingDeletesTheIndexAndEnablingPromptsAgain()
+    {
+        using RpcTestClient c = new RpcTestClient();
+        (string root, string indexes) = Sources();
+        string index = await Recorded(root, root, indexes);
+        await Open(c, root);
+        c.Clear();
+        await c.Call("onDisableSourceSearch");
+        await Status(c, "No index");
+        for (DateTime end = DateTime.UtcNow.AddSeconds(10); Directory.Exists(index); await Task.Delay(50))
+            Assert.True(DateTime.UtcNow < end);
+        await c.WaitFor("showMessageBox");
+        Settings.PartialLoad();
+        Assert.Equal("Don't index", Settings.solutions[root].indexPathname);
+
+        await c.Call("onEnableSourceSearch");
+        await c.WaitFor("unindexedSolutionPrompt");
+        await c.Call("onUnindexedSolutionCreateAsync");
+        await c.WaitFor("showDialog", a => (string)a[0]!["form"]!["Name"]! == "IndexProperties");
+        await c.Event("okButton", "click");
+        await Status(c, "Ready");
+        Assert.Equal(Path.Combine(indexes, Path.GetFileName(root) + ".idx"), Settings.solutions[root].indexPathname);
+    }
+
+    private static string Folder(string file, string text)
+    {
+        string folder = Directory.CreateTempSubdirectory("ijws").FullName;
+        File.WriteAllText(Path.Combine(folder, file), text);
+        return folder;
+    }
+
+    [Fact]
+    public async Task SecondaryIndexesOpenCreateCloseAndStayWithTheWorkspace()
+    {
+        using RpcTestClient c = new RpcTestClient();
+        (string root, string indexes) = Sources();
+        await Recorded(root, root, indexes);
+        string second = await Recorded("", Folder("d.cs", "int delta;"), indexes, "second.idx");
+        await Open(c, root);
+        await c.Call("onOpenSecondaryIndex");
+        await c.WaitFor("showDialog", a => (string)a[0]!["form"]!["Name"]! == "OpenIndex");
+        await c.Event("indexesListView", "change", new() { ["indexesListView"] = "1" });
+        await c.Event("okButton", "click");
+        await HitsBecome(c, "delta", 1);
+        Assert.Equal(second, Settings.getSecondaryIndexes(root).Single().properties.indexPathname);
+
+        await c.Call("onOpenSecondaryIndex");
+        await c.Event("createIndexButton", "click");
+        await c.WaitFor("showDialog", a => (string)a[0]!["form"]!["Name"]! == "IndexProperties");
+        await c.Event("okButton", "click", new() { ["nameTextBox"] = "third.idx", ["rootsEdit"] = Folder("e.cs", "int epsilon;") });
+        await HitsBecome(c, "epsilon", 1);
+        c.Clear();
+        await c.Call("onIndexMenuRequest", "onCloseSecondaryIndex");
+        JToken menu = await c.WaitFor("showSecondaryIndexMenu");
+        Assert.Equal(new[] { "second.idx", "third.idx" }, menu.SelectTokens("$..Item2").Select(t => (string)t!));
+
+        await c.Call("onSolutionClosedAsync");
+        await Open(c, root);
+        Assert.Equal(3, Program.index.numIndexes());
+        await c.Call("onCloseSecondaryIndex", 1);
+        Assert.Equal(2, Program.index.numIndexes());
+        Assert.Equal(0, await Hits(c, "delta"));
+        Assert.Equal("third.idx", Path.GetFileName(Settings.getSecondaryIndexes(root).Single().properties.indexPathname));
+    }
+
+    [Fact]
+    public async Task IndexPropertiesChangeRootsPatternsMappingAndReadOnly()
+    {
+        using RpcTestClient c = new RpcTestClient();
+        (string root, string indexes) = Sources();
+        string index = await Recorded(root, root, indexes);
+        await Open(c, root);
+        await c.Call("onIndexMenuRequest", "onIndexProperties");
+        await c.WaitFor("showDialog", a => (string)a[0]!["form"]!["Name"]! == "IndexPropertiesFull");
+        string other = Folder("d.cs", "int delta;");
+        await c.Event("okButton", "click", new()
+        {
+            ["rootsEdit"] = root + "\r\n" + other + "\r\n",
+            ["exclusionsEdit"] = "*.txt",
+            ["indexPrefixTextBox"] = root,
+            ["resultsPrefixTextBox"] = "R:",
+        });
+        await HitsBecome(c, "delta", 1);
+        await HitsBecome(c, "alpha", 1);
+        Assert.Contains("R:", c.Received.Last(r => r.method == "addResults").args.ToString());
+        Assert.Equal(new[] { root, other }, File.ReadAllLines(Path.Combine(index, "roots.txt")));
+        Settings.PartialLoad();
+        Assert.Equal(("R:", false), (Settings.solutions[root].resultsPrefix, Settings.solutions[root].isReadOnly));
+
+        await c.Call("onIndexProperties", 0);
+        await c.Event("okButton", "click", new() { ["readOnlyRadioButton"] = "true", ["readWriteRadioButton"] = "false" });
+        Assert.True(Program.index.getIndex(0).isReadOnly());
+        Settings.PartialLoad();
+        Assert.True(Settings.solutions[root].isReadOnly);
+        Assert.Equal(1, await Hits(c, "delta"));
+    }
 }
