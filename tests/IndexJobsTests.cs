@@ -28,11 +28,12 @@ public class IndexJobsTests
     /// <summary>
     /// An index of root made and recorded for the workspace ws, as an earlier run left it.
     /// </summary>
-    private static async Task<string> Recorded(string ws, string root, string indexes, string name = "ws.idx")
+    private static async Task<string> Recorded(string? ws, string root, string indexes, string name = "ws.idx")
     {
         string index = Path.Combine(indexes, name);
-        await Index.createIndex(index, root, ws);
-        Settings.solutions[ws] = new SolutionIndex(index, false, "", "");
+        await Index.createIndex(index, root, ws!);
+        if (ws != null)
+            Settings.solutions[ws] = new SolutionIndex(index, false, "", "");
         Settings.Save();
         return index;
     }
@@ -132,7 +133,7 @@ public class IndexJobsTests
         (string root, string indexes) = Sources();
         string ws = Path.Combine(root, "ws.sln");
         string index = await Recorded(ws, root, indexes);
-        string other = await Recorded("", root, indexes, "other.idx");
+        string other = await Recorded(null, root, indexes, "other.idx");
         Settings.secondaryIndexes[ws] = new() { new SecondaryIndexEntry(ws, other, false, "", "") };
         Settings.Save();
         await Open(c, ws);
@@ -180,7 +181,7 @@ public class IndexJobsTests
     {
         using RpcTestClient c = new RpcTestClient();
         (string root, string indexes) = Sources();
-        string index = await Recorded("", root, indexes);
+        string index = await Recorded(null, root, indexes);
         string ws = Path.Combine(root, "ws.sln");
         await c.Call("onSolutionOpenedAsync", ws);
         Assert.Equal("ws.sln", (string)(await c.WaitFor("unindexedSolutionPrompt"))[0]!["solutionName"]!);
@@ -245,7 +246,7 @@ public class IndexJobsTests
         using RpcTestClient c = new RpcTestClient();
         (string root, string indexes) = Sources();
         await Recorded(root, root, indexes);
-        string second = await Recorded("", Folder("d.cs", "int delta;"), indexes, "second.idx");
+        string second = await Recorded(null, Folder("d.cs", "int delta;"), indexes, "second.idx");
         await Open(c, root);
         await c.Call("onOpenSecondaryIndex");
         await c.WaitFor("showDialog", a => (string)a[0]!["form"]!["Name"]! == "OpenIndex");
@@ -303,5 +304,67 @@ public class IndexJobsTests
         Settings.PartialLoad();
         Assert.True(Settings.solutions[root].isReadOnly);
         Assert.Equal(1, await Hits(c, "delta"));
+    }
+
+    /// <summary>
+    /// The rows of the shown indexes list as the client last got them.
+    /// </summary>
+    private static List<string[]> Rows(RpcTestClient c)
+    {
+        (string method, JToken args) = c.Received.Last(r => r.method == "showDialog" || r.method == "IDialogView.updateListViewItems");
+        JToken list = method == "showDialog" ? args.SelectTokens("$..Controls[?(@.Name == 'indexesListView')]").First() : args[0]!["listView"]!;
+        return list["Items"]!.ToObject<List<string[]>>()!;
+    }
+
+    private static async Task Act(RpcTestClient c, string row, string button)
+    {
+        await c.Event("indexesListView", "change", new() { ["indexesListView"] = row });
+        await c.Event(button, "click");
+    }
+
+    [Fact]
+    public async Task ManageIndexesListsFiltersRenamesMovesRecreatesDeletesAndCreates()
+    {
+        using RpcTestClient c = new RpcTestClient();
+        (string root, string indexes) = Sources();
+        await Recorded(root, root, indexes, "a.idx");
+        await Recorded(null, root, indexes, "b.idx");
+        string cIndex = await Recorded(null, root, indexes, "c.idx");
+        await Open(c, root);
+        await c.Call("onManageIndexes");
+        Assert.Equal(new[] { indexes, "a.idx", "Yes", root, root }, Rows(c)[0]);
+        Assert.Equal(3, Rows(c).Count);
+
+        await c.Event("filterTextBox", "change", new() { ["filterTextBox"] = "C.IDX" });
+        Assert.Equal("c.idx", Rows(c).Single()[1]);
+        c.Answer("messagebox", "Yes");
+        await Act(c, "0", "deleteIndexButton");
+        Assert.False(Directory.Exists(cIndex));
+        await c.Event("filterTextBox", "change", new() { ["filterTextBox"] = "" });
+        Assert.Equal(new[] { "a.idx", "b.idx" }, Rows(c).Select(r => r[1]));
+
+        c.Answer("input", "a2.idx");
+        await Act(c, "0", "renameIndexButton");
+        string a2 = Path.Combine(indexes, "a2.idx");
+        Assert.Equal(a2, Settings.solutions[root].indexPathname);
+        Assert.Equal(0, Program.index.findIndex(a2));
+        string moveTo = Directory.CreateTempSubdirectory("ijmove").FullName;
+        c.Answer("folder", moveTo);
+        await Act(c, "1", "moveIndexButton");
+        Assert.Equal(new[] { a2, Path.Combine(moveTo, "b.idx") }, Settings.allIndexes);
+        Assert.True(File.Exists(Path.Combine(moveTo, "b.idx", "roots.txt")));
+        await Act(c, "0", "recreateIndexButton");
+        Assert.False(Directory.Exists(Path.Combine(a2, "_index")));
+
+        await c.Event("createIndexButton", "click");
+        await c.Event("okButton", "click", new() { ["nameTextBox"] = "new.idx", ["rootsEdit"] = root });
+        JToken shown = c.Received.Last(r => r.method == "showDialog").args;
+        Assert.Equal("ManageIndex", (string)shown[0]!["form"]!["Name"]!);
+        Assert.Equal("new.idx", Rows(c)[(int)shown.SelectTokens("$..Controls[?(@.Name == 'indexesListView')]").First()["SelectedIndices"]![0]!][1]);
+
+        await c.Call("onDialogClosed", shown.SelectTokens("$..Id").Select(id => (string)id!).ToList());
+        await c.Call("onSolutionClosedAsync");
+        await Open(c, root);
+        Assert.Equal(2, await Hits(c, "alpha"));
     }
 }
