@@ -367,4 +367,26 @@ public class IndexJobsTests
         await Open(c, root);
         Assert.Equal(2, await Hits(c, "alpha"));
     }
+
+    [Fact]
+    public async Task ASecondProcessGetsTheIndexReadOnlyAndTakesItOverWhenFreed()
+    {
+        using RpcTestClient c = new RpcTestClient();
+        (string root, string indexes) = Sources();
+        string index = await Recorded(root, root, indexes);
+        StatusRecorder recorder = new StatusRecorder();
+        Index first = new Index();
+        await first.InitAsync(recorder, new SolutionIndex(index, false, "", ""), WriterMode.None);
+        recorder.waitReady();
+        await Open(c, root);
+        Assert.True(Program.index.getIndex(0).openedReadOnly());
+        Assert.Equal(2, await Hits(c, "alpha"));
+        await c.Call("onIndexRefreshAllFiles", 0);
+        Assert.Contains("read-only", (await c.WaitFor("showMessageBox")).ToString());
+
+        first.closeSearcher();
+        File.WriteAllText(Path.Combine(root, "new.cs"), "int fresh;");
+        await HitsBecome(c, "fresh", 1);
+        Assert.False(Program.index.getIndex(0).isReadOnly());
+    }
 }
