@@ -57,8 +57,11 @@ namespace PelneLin
             {
                 return;
             }
-            string indexPathname = Path.Combine(locationTextBox.Text.Trim(), nameTextBox.Text.Trim());
-            if (nameTextBox.Text.Trim() == "" || locationTextBox.Text.Trim() == "" || CoreUtils.DirectoryExists(indexPathname))
+            // Trimmed in the boxes too, since the callers open the index at their texts.
+            locationTextBox.Text = locationTextBox.Text.Trim();
+            nameTextBox.Text = nameTextBox.Text.Trim();
+            string indexPathname = Path.Combine(locationTextBox.Text, nameTextBox.Text);
+            if (nameTextBox.Text == "" || locationTextBox.Text == "" || CoreUtils.DirectoryExists(indexPathname))
             {
                 DialogResult = DialogResult.None;
                 await Utils.MessageBox_ShowAsync("Please give a location and a name for a new index; " + indexPathname + " already exists or is incomplete.", Constants.ESS, MessageBoxButtons.OK, MessageBoxIcon.Information);
@@ -71,7 +74,7 @@ namespace PelneLin
                 File.WriteAllLines(Path.Combine(indexPathname, "roots.txt"), roots);
             }
             Settings.PartialLoad();
-            Settings.lastNewIndexDir = locationTextBox.Text.Trim();
+            Settings.lastNewIndexDir = locationTextBox.Text;
             if (!string.IsNullOrEmpty(_solutionPathname))
             {
                 Settings.solutions[_solutionPathname] = new SolutionIndex(indexPathname, false, "", "");
