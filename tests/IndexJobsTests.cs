@@ -389,4 +389,46 @@ public class IndexJobsTests
         await HitsBecome(c, "fresh", 1);
         Assert.False(Program.index.getIndex(0).isReadOnly());
     }
+
+    [Fact]
+    public async Task TheIndexDialogsCheckRootsAndNamesEditRootsAndBrowseForIndexes()
+    {
+        using RpcTestClient c = new RpcTestClient();
+        (string root, string indexes) = Sources();
+        string existing = await Recorded(null, root, indexes, "old.idx");
+        Settings.allIndexes.Clear();
+        Settings.Save();
+        await c.Call("onSolutionOpenedAsync", root);
+        await c.Call("onUnindexedSolutionCreateAsync");
+        string box = c.ControlId("rootsEdit");
+        async Task<string> refused(Dictionary<string, string> values)
+        {
+            int before = c.Received.Count;
+            await c.Event("okButton", "click", values);
+            Assert.DoesNotContain(c.Received.Skip(before), r => r.method == "IDialogView.close");
+            return c.Received.Skip(before).Single(r => r.method.StartsWith("showMessageBox")).args.ToString();
+        }
+        Assert.Contains("at least one", await refused(new() { ["rootsEdit"] = " \r\n" }));
+        Assert.Contains("doesn't exist", await refused(new() { ["rootsEdit"] = root + "\r\n/no/such/folder" }));
+        Assert.Contains("already exists", await refused(new() { ["rootsEdit"] = root, ["nameTextBox"] = "old.idx" }));
+
+        string other = Folder("d.cs", "int delta;");
+        c.Answer("folder", other);
+        await c.Event("rootBrowseButton", "click");
+        Assert.Equal(root + "\r\n" + other + "\r\n", (string)c.Received.Last(r => r.method == "IDialogView.updateText").args[0]!["text"]!);
+        await c.Call("onJSEvent", c.ControlId("rootDeleteButton"), "click", new Dictionary<string, string> { [box + ".sel"] = "2,2" });
+        await c.Event("okButton", "click", new() { ["nameTextBox"] = " new.idx ", ["locationTextBox"] = indexes + " " });
+        await Status(c, "Ready");
+        Assert.Equal(new[] { other }, File.ReadAllLines(Path.Combine(indexes, "new.idx", "roots.txt")));
+        Assert.Equal(1, await Hits(c, "delta"));
+
+        await c.Call("onManageIndexes");
+        c.Answer("folder", root);
+        await c.Event("browseButton", "click");
+        Assert.Contains("is not a", c.Received.Last(r => r.method.StartsWith("showMessageBox")).args.ToString());
+        c.Answer("folder", existing);
+        await c.Event("browseButton", "click", new() { ["filterTextBox"] = "zzz" });
+        Assert.Equal(new[] { "new.idx", "old.idx" }, Rows(c).Select(r => r[1]));
+        Assert.Equal(new[] { 1 }, c.Received.Last(r => r.method == "IDialogView.updateListViewItems").args[0]!["listView"]!["SelectedIndices"]!.ToObject<int[]>());
+    }
 }
