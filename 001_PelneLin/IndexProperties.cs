@@ -4,8 +4,8 @@ namespace PelneLin
 {
     /// <summary>
     /// Creates an index: where it goes, its name and the folders it indexes (a workspace's folder
-    /// by default). OK creates it and records it, for the workspace when one is given; the caller
-    /// opens it at locationTextBox + nameTextBox.
+    /// by default). OK creates it, which records it for the workspace when one is given; the
+    /// caller opens it at locationTextBox + nameTextBox.
     /// </summary>
     public class IndexProperties : FormWithSensibleFont
     {
@@ -75,10 +75,6 @@ namespace PelneLin
             }
             Settings.PartialLoad();
             Settings.lastNewIndexDir = locationTextBox.Text;
-            if (!string.IsNullOrEmpty(_solutionPathname))
-            {
-                Settings.solutions[_solutionPathname] = new SolutionIndex(indexPathname, false, "", "");
-            }
             await Utils.SaveSettingsAsync();
         }
 

@@ -44,7 +44,8 @@ namespace PelneLin
 
         /// <summary>
         /// Makes a new empty index whose one root is rootDirectory and records it among the known
-        /// indexes. It is built when it is first opened for updating.
+        /// indexes, and as the workspace's index when one is given. It is built when it is first
+        /// opened for updating.
         /// </summary>
         public static async Task createIndex(string indexPathname, string rootDirectory, string solutionPathname)
         {
@@ -57,6 +58,8 @@ namespace PelneLin
             _log.Info("Created index " + indexPathname + " for " + solutionPathname);
             Settings.PartialLoad();
             Settings.ensureInAllIndexes(indexPathname);
+            if (!string.IsNullOrEmpty(solutionPathname))
+                Settings.solutions[solutionPathname] = new SolutionIndex(indexPathname, false, "", "");
             Settings.Save();
         }
 
