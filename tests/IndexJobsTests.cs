@@ -100,6 +100,7 @@ public class IndexJobsTests
         Assert.True(Directory.Exists(Path.Combine(indexes, "Autocreate.idx")));
         Assert.Equal(1, await Hits(c, "alpha"));
         Assert.Equal(0, await Hits(c, "gamma"));
+        Assert.Equal(Path.Combine(indexes, "Autocreate.idx"), Settings.solutions[Path.Combine(root, "ws.sln")].indexPathname);
     }
 
     [Fact]
