@@ -10,7 +10,7 @@ public class IndexJobsTests
 {
     /// <summary>
     /// A new folder of source files (a.cs: alpha, lib/b.cs: gamma, notes.txt: alpha) and a
-    /// separate folder for indexes, made the default place for new ones.
+    /// separate folder for indexes, made the default place for new ones; the trial is fresh.
     /// </summary>
     private static (string root, string indexes) Sources()
     {
@@ -21,6 +21,7 @@ public class IndexJobsTests
         File.WriteAllText(Path.Combine(root, "notes.txt"), "alpha notes\n");
         string indexes = Directory.CreateTempSubdirectory("ijidx").FullName;
         Settings.lastNewIndexDir = indexes;
+        Settings.trialDays = new List<string>();    // another test may have used the trial up
         Settings.Save();
         return (root, indexes);
     }
