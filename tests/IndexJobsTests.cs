@@ -27,15 +27,13 @@ public class IndexJobsTests
     }
 
     /// <summary>
-    /// An index of root made and recorded for the workspace ws, as an earlier run left it.
+    /// An index of root made and recorded (for the workspace ws, when given) as an earlier run
+    /// left it.
     /// </summary>
     private static async Task<string> Recorded(string? ws, string root, string indexes, string name = "ws.idx")
     {
         string index = Path.Combine(indexes, name);
-        await Index.createIndex(index, root, ws!);
-        if (ws != null)
-            Settings.solutions[ws] = new SolutionIndex(index, false, "", "");
-        Settings.Save();
+        await Index.createIndex(index, root, ws ?? "");
         return index;
     }
 
