@@ -92,13 +92,6 @@ namespace PelneLin
                 queue.Add((d, state));
             }
 
-            public override void Send(SendOrPostCallback d, object? state)
-            {
-                using ManualResetEventSlim done = new ManualResetEventSlim();
-                Post(_ => { try { d(state); } finally { done.Set(); } }, null);
-                done.Wait();
-            }
-
             public override SynchronizationContext CreateCopy()
             {
                 return this;
