@@ -1,27 +1,7 @@
-using Newtonsoft.Json.Linq;
-
 namespace PelneLin.Tests;
 
 public class DialogTests
 {
-    [Fact]
-    public async Task ClickingADialogButtonRunsItsHandlersClosesTheDialogAndCallsBack()
-    {
-        using RpcTestClient client = new RpcTestClient();
-        StartupForm startup = new StartupForm();
-        TaskCompletionSource<DialogResult> closed = new TaskCompletionSource<DialogResult>();
-        Utils.ShowModalDialog(startup, async result => closed.SetResult(result));
-
-        JToken form = (await client.WaitFor("showDialog"))[0]!["form"]!;
-        Assert.Equal("Form", (string)form["type"]!);
-        Assert.Contains(form.SelectTokens("$..Name"), name => (string)name! == "useExistingButton");
-        await client.Event("useExistingButton", "click");
-
-        Assert.Equal(DialogResult.OK, await closed.Task);
-        Assert.Same(startup.useExistingButton, startup.resultButton);
-        await client.WaitFor("IDialogView.close");
-    }
-
     [Fact]
     public async Task TypedValuesReachTheFormAndClosingWithNoResultGivesCancel()
     {

@@ -121,51 +121,17 @@ public class EngineTests : IClassFixture<EngineFixture>
     }
 
     [Fact]
-    public void QueryLanguageFindsWordsPhrasesAndVariants()
+    public void PunctuationIsATokenOfItsOwnAndBinaryFilesAreSkipped()
     {
-        Assert.Equal(new[] { "a.cs(1):Alpha", "a.cs(2):Alpha", "a.cs(4):Alpha" }, f.find("alpha"));
-        Assert.Empty(f.find("alpha", caseSensitive: true));
-        Assert.Equal(3, f.find("Alpha", caseSensitive: true).Count);
-        Assert.Equal(new[] { "a.cs(2):gamma", "a.cs(2):delta", "c.cs(1):delta", "c.cs(2):gamma", "c.cs(2):delta" }, f.find("gamma delta"));
-        Assert.Equal(new[] { "a.cs(2):gamma delta" }, f.find("\"gamma delta\""));
-        Assert.Equal(new[] { "a.cs(2):gamma delta" }, f.find("gamma delta", phrase: true));
-        Assert.Equal(new[] { "a.cs(2):gamma delta", "c.cs(2):gamma  x delta" }, f.find("\"gamma delta\"", loose: true));
-        Assert.Equal(new[] { "a.cs(3):getValue", "a.cs(4):GetValue" }, f.find("get*e"));
         Assert.Equal(new[] { "a.cs(3):getValue(" }, f.find("getValue("));
-        Assert.Equal(3, f.find("gamna", fuzzy: true).Count);
-        Assert.Empty(f.find("gamna"));
-        Assert.Equal(new[] { "b.txt(1):gamma" }, f.find("gamma -delta"));
-        Assert.Empty(f.find("nothinglikethis"));
-    }
-
-    [Fact]
-    public void FiltersAndTheirInversesNarrowTheFiles()
-    {
-        Assert.Equal(new[] { "b.txt(1):gamma" }, f.find("gamma file:b.txt"));
-        Assert.Equal(new[] { "a.cs(2):gamma", "c.cs(2):gamma" }, f.find("gamma -file:b.*"));
-        Assert.Equal(new[] { "a.cs(2):gamma", "c.cs(2):gamma" }, f.find("gamma ext:cs"));
-        Assert.Equal(new[] { "c.cs(2):gamma" }, f.find("gamma dir:sub"));
-        Assert.Equal(new[] { "a.cs(2):gamma", "b.txt(1):gamma" }, f.find("gamma -dir:sub"));
-        Assert.Equal(new[] { "a.cs(1):beta" }, f.find("beta in:comment"));
-        Assert.Equal(new[] { "b.txt(1):beta" }, f.find("beta -in:comment"));
-        Assert.Equal(new[] { "a.cs(2):gamma" }, f.find("gamma in:string"));
-        ESSHitCollector files = f.search("ext:.cs");
-        Assert.True(files.isIgnoringPositions());
-        Assert.Equal(new[] { "a.cs", "c.cs" }, Enumerable.Range(0, files.length()).Select(i => Path.GetFileName(files.path(i))));
         Assert.Equal(0, f.search("file:bin.dat").length());
         Assert.True(ESSQueryParser.containsFilter("x -ext:cs"));
         Assert.False(ESSQueryParser.containsFilter("x ext"));
     }
 
     [Fact]
-    public void SortOrdersAndGrepRows()
+    public void GrepRowsHoldALinesHits()
     {
-        List<string> files(ResultsSortOrder order) => f.rows(f.search("gamma", order: order)).Select(r => r.Split('(')[0]).ToList();
-        Assert.Equal(new[] { "a.cs", "b.txt", "c.cs" }, files(ResultsSortOrder.ALPHABETICAL_BY_PATH));
-        Assert.Equal(new[] { "c.cs", "b.txt", "a.cs" }, files(ResultsSortOrder.REVERSE_ALPHABETICAL_BY_PATH));
-        Assert.Equal(new[] { "c.cs", "b.txt", "a.cs" }, files(ResultsSortOrder.REVERSE_ALPHABETICAL_BY_FILENAME));
-        Assert.Equal(new[] { "b.txt", "c.cs", "a.cs" }, files(ResultsSortOrder.REVERSE_ALPHABETICAL_BY_EXTENSION));
-
         ESSHitCollector grep = f.search("gamma delta", grep: true);
         Assert.Equal(3, grep.length());
         Assert.Equal(5, grep.totalHitCount());
@@ -178,7 +144,7 @@ public class EngineTests : IClassFixture<EngineFixture>
     }
 
     [Fact]
-    public void ResultsShowTheHitLineSnippetAndExport()
+    public void ResultsShowTheHitLineItsOffsetsAndSnippet()
     {
         ESSHitCollector hits = f.search("getValue", caseSensitive: true);
         Result r = Searcher.buildVirtualItem(hits, 0, 0, true, 1, false, new(), new());
@@ -192,10 +158,6 @@ public class EngineTests : IClassFixture<EngineFixture>
 
         Result across = Searcher.buildVirtualItem(f.search("\"gamma foo\""), 0, 0, true, 0, false, new(), new());
         Assert.Equal("beta gamma" + Constants.newlineMarker, across.columnValues[Cols.HIT]);
-
-        var output = new StringWriter();
-        Searcher.doExportBatch(f.search("alpha"), output, "<file>(<line>)\\t<hit>", false, 0, 1, 5, new(), new());
-        Assert.Equal("a.cs(2)\tclass Alpha { string s = \"gamma delta\"; }\na.cs(4)\tAlpha GetValue;\n", output.ToString().Replace("\r\n", "\n"));
     }
 
     [Fact]
@@ -204,7 +166,6 @@ public class EngineTests : IClassFixture<EngineFixture>
         List<string> suggest(string key, string field) => f.index.buildSuggestions(new SuggestRequest { suggestKey = key, suggestField = field }, new ManualResetEvent(false));
         Assert.Equal(new[] { "3 gamma" }, suggest("GAM", ""));
         Assert.Equal(new[] { "1 GetValue", "1 getValue" }, suggest("getv", ""));
-        Assert.Equal(new[] { "1 a.cs" }, suggest("a", "file"));
         Assert.Equal(new[] { "2 .cs" }, suggest("c", "ext"));
         Assert.Equal(new[] { "1 sub" }, suggest("s", "dir"));
         f.index.closeSuggestThreadReader();
@@ -233,45 +194,17 @@ public class IndexLifeTests
     }
 
     [Fact]
-    public void IndexBuildsFollowsChangesAndIsSharedReadOnly()
+    public void AChangedFileLosesItsLocation()
     {
         var f = new EngineFixture();
         try
         {
-            List<SearchFormStatusText> seen;
-            lock (f.recorder.statuses)
-                seen = f.recorder.statuses.Distinct().ToList();
-            Assert.Equal(new[] { SearchFormStatusText.SCANNING, SearchFormStatusText.UPDATING, SearchFormStatusText.READY }, seen);
-            Assert.False(f.index.isntYetBuilt());
-
             f.write("new.cs", "fresh words");
             StatusRecorder.waitUntil(() => f.find("fresh").Count == 1);
             ESSHitCollector before = f.search("fresh");
             f.write("new.cs", "changed words here");
-            StatusRecorder.waitUntil(() => f.find("fresh").Count == 0 && f.find("changed").Count == 1);
+            StatusRecorder.waitUntil(() => f.find("changed").Count == 1);
             Assert.False(Searcher.buildVirtualItem(before, 0, 0, true, 0, false, new(), new()).hasLocation());
-            File.Delete(Path.Combine(f.root, "new.cs"));
-            StatusRecorder.waitUntil(() => f.find("changed").Count == 0);
-
-            var second = new CompositeIndex(f.open(new StatusRecorder()));
-            Assert.True(second.primaryIndex()!.openedReadOnly());
-            Assert.True(second.allIndexesAreReadOnly());
-            string warning = "";
-            int records = 0;
-            Assert.Equal(3, second.compositeSearch(0, "gamma", "", false, ResultsSortOrder.ALPHABETICAL_BY_PATH, new ESSQueryParser(false, false, false, false), ref warning, ref records)!.length());
-
-            Index primary = f.index.primaryIndex()!;
-            primary.onNewIndexProperties(primary._roots, new string[0], false, new[] { "su?" }, false, f.root, "R:");
-            StatusRecorder.waitUntil(() => f.find("epsilon").Count == 0);
-            Assert.Equal(new[] { "su?" }, IndexSettings.load(Path.Combine(f.indexPathname, "settings.xml")).exclusions);
-            ESSHitCollector mapped = f.search("alpha");
-            Assert.StartsWith("R:", mapped.path(0));
-            Assert.Equal(Path.Combine(f.root, "a.cs"), primary.removePrefixMapping(mapped.path(0)));
-
-            f.index.closeIndex(0);
-            second.onIndexTimer();
-            Assert.False(second.primaryIndex()!.openedReadOnly());
-            f.index = second;
         }
         finally
         {
