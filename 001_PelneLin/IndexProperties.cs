@@ -67,7 +67,7 @@ namespace PelneLin
                 await Utils.MessageBox_ShowAsync("Please give a location and a name for a new index; " + indexPathname + " already exists or is incomplete.", Constants.ESS, MessageBoxButtons.OK, MessageBoxIcon.Information);
                 return;
             }
-            List<string> roots = rootsEdit.Lines.Select(line => line.Trim()).Where(line => line != "").ToList();
+            List<string> roots = IndexPropertiesCommon.roots(rootsEdit);
             await Index.createIndex(indexPathname, roots[0], _solutionPathname!);
             if (roots.Count > 1)
             {

@@ -13,7 +13,10 @@ namespace PelneLin
             }
         }
 
-        private static List<string> roots(TextBox rootsEdit)
+        /// <summary>
+        /// The roots in the box: its lines, trimmed, without the empty ones.
+        /// </summary>
+        internal static List<string> roots(TextBox rootsEdit)
         {
             return rootsEdit.Lines.Select(line => line.Trim()).Where(line => line != "").ToList();
         }

@@ -117,7 +117,15 @@ namespace PelneLin
 
         private List<string> readRoots()
         {
-            return File.ReadAllLines(rootsPathname).Select(r => r.Trim().TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar)).Where(r => r != "").ToList();
+            return cleanRoots(File.ReadAllLines(rootsPathname));
+        }
+
+        /// <summary>
+        /// The root folders trimmed of spaces and trailing separators, without empty ones.
+        /// </summary>
+        private static List<string> cleanRoots(IEnumerable<string> roots)
+        {
+            return roots.Select(r => r.Trim().TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar)).Where(r => r != "").ToList();
         }
 
         private bool wantsWriter()
@@ -316,7 +324,7 @@ namespace PelneLin
         {
             _properties.indexPrefix = indexPrefix;
             _properties.resultsPrefix = resultsPrefix;
-            _roots = roots.Select(r => r.Trim().TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar)).Where(r => r != "").ToList();
+            _roots = cleanRoots(roots);
             _settings = new IndexSettings
             {
                 inclusions = inclusions,
