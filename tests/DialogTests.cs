@@ -15,8 +15,7 @@ public class DialogTests
         Assert.Equal("*.tmp\r\nbuild", settingsForm.exclusionsEdit.Text);
         Assert.DoesNotContain(client.Received, r => r.method == "IDialogView.updateText");
 
-        List<string> ids = client.Received.Last(r => r.method == "showDialog").args.SelectTokens("$..Id").Select(id => (string)id!).ToList();
-        await client.Call("onDialogClosed", ids);
+        await client.CloseDialog();
         Assert.Equal(DialogResult.Cancel, await closed.Task);
     }
 }

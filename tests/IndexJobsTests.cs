@@ -21,7 +21,6 @@ public class IndexJobsTests
         File.WriteAllText(Path.Combine(root, "notes.txt"), "alpha notes\n");
         string indexes = Directory.CreateTempSubdirectory("ijidx").FullName;
         Settings.lastNewIndexDir = indexes;
-        Settings.trialDays = new List<string>();    // another test may have used the trial up
         Settings.Save();
         return (root, indexes);
     }
@@ -37,13 +36,11 @@ public class IndexJobsTests
         return index;
     }
 
-    private static bool IsStatus(JArray m, string text) => (string)m[0]! == "setIndexStatus" && ((string)m[1]!).StartsWith(text);
-
     /// <summary>
     /// Waits for the search page's index status to begin with text.
     /// </summary>
     private static Task Status(RpcTestClient c, string text) =>
-        c.WaitFor("pageMessage", a => IsStatus(JArray.Parse((string)a[0]!["message"]!), text));
+        c.WaitForPage("setIndexStatus", m => ((string)m[1]!).StartsWith(text));
 
     /// <summary>
     /// Opens ws, whose index is recorded, and waits until it is ready.
@@ -362,7 +359,7 @@ public class IndexJobsTests
         Assert.Equal("ManageIndex", (string)shown[0]!["form"]!["Name"]!);
         Assert.Equal("new.idx", Rows(c)[(int)shown.SelectTokens("$..Controls[?(@.Name == 'indexesListView')]").First()["SelectedIndices"]![0]!][1]);
 
-        await c.Call("onDialogClosed", shown.SelectTokens("$..Id").Select(id => (string)id!).ToList());
+        await c.CloseDialog();
         await c.Call("onSolutionClosedAsync");
         await Open(c, root);
         Assert.Equal(2, await Hits(c, "alpha"));

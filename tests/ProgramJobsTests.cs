@@ -154,12 +154,12 @@ public class ProgramJobsTests
         {
             using RpcTestClient client = new RpcTestClient();
             await client.Call("onLicenseKey");
-            JToken dialog = (await client.WaitFor("showDialog", form("LicenseForm")))[0]!["form"]!;
+            await client.WaitFor("showDialog", form("LicenseForm"));
             await client.Event("licenseTextBox", "change", new() { ["licenseTextBox"] = "Someone|1234|c2lnbmF0dXJl" });
             await client.WaitFor("showMessageBox");
             Assert.Equal("Someone|1234|c2lnbmF0dXJl", Settings.key);
 
-            await client.Call("onDialogClosed", dialog.SelectTokens("$..Id").Select(id => (string)id!).ToList());
+            await client.CloseDialog();
             JArray licensedTo = client.PageMessages().Last(m => (string?)m[0] == "setLicensedTo");
             Assert.StartsWith("Trial", (string)licensedTo[1]!);
             Assert.True((bool)licensedTo[2]!);

@@ -91,7 +91,25 @@ internal sealed class RpcTestClient : IDisposable
     /// </summary>
     public List<JArray> PageMessages()
     {
-        return Received.Where(r => r.method == "pageMessage").Select(r => JArray.Parse((string)r.args[0]!["message"]!)).ToList();
+        return Received.Where(r => r.method == "pageMessage").Select(r => page(r.args)).ToList();
+    }
+
+    private static JArray page(JToken args) => JArray.Parse((string)args[0]!["message"]!);
+
+    /// <summary>
+    /// Waits for a page message of that command that fits, and gives it as its JSON array.
+    /// </summary>
+    public async Task<JArray> WaitForPage(string command, Func<JArray, bool>? fits = null)
+    {
+        return page(await WaitFor("pageMessage", a => (string)page(a)[0]! == command && (fits == null || fits(page(a)))));
+    }
+
+    /// <summary>
+    /// Reports the last dialog shown closed, as the client does when its window closes.
+    /// </summary>
+    public Task<JToken> CloseDialog()
+    {
+        return Call("onDialogClosed", Received.Last(r => r.method == "showDialog").args.SelectTokens("$..Id").Select(id => (string)id!).ToList());
     }
 
     /// <summary>

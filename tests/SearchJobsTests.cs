@@ -59,13 +59,7 @@ internal sealed class SearchWorkspace : IDisposable
     /// </summary>
     public Task Send(params object[] message) => client.Call("onPageMessage", JsonConvert.SerializeObject(message), path("a.cs"), false);
 
-    public async Task<JArray> WaitPage(string command, Func<JArray, bool>? fits = null)
-    {
-        JToken args = await client.WaitFor("pageMessage", a => Page(a)[0]!.ToString() == command && (fits == null || fits(Page(a))));
-        return Page(args);
-    }
-
-    public static JArray Page(JToken args) => JArray.Parse((string)args[0]!["message"]!);
+    public Task<JArray> WaitPage(string command, Func<JArray, bool>? fits = null) => client.WaitForPage(command, fits);
 
     /// <summary>
     /// The row strings of the last addResults.
@@ -109,7 +103,7 @@ internal sealed class SearchWorkspace : IDisposable
     public async Task ClosedDialog()
     {
         await client.WaitFor("IDialogView.close");
-        await client.Call("onDialogClosed", client.Received.Last(r => r.method == "showDialog").args.SelectTokens("$..Id").Select(id => (string)id!).ToList());
+        await client.CloseDialog();
     }
 
     public async Task<JObject> Wait(string method)
