@@ -68,8 +68,9 @@ namespace PelneLin
         }
 
         /// <summary>
-        /// The indexer's exception: Ignore (or closing the dialog) goes on indexing, Disable stops
-        /// it, Crash shows the crash dialog and stops it.
+        /// The indexer's exception: Ignore (or closing the dialog) goes on indexing, Disable sets
+        /// the emergency stop, which the indexer waits behind until Re-enable, Crash shows the
+        /// crash dialog and stops it.
         /// </summary>
         public void ShowCrashDialog_Indexer(Exception e, Action<bool> keepGoing)
         {
@@ -86,7 +87,11 @@ namespace PelneLin
                     {
                         show(e, false);
                     }
-                    keepGoing(result == DialogResult.Cancel);
+                    else if (result == DialogResult.No)
+                    {
+                        SetEmergencyStop(false);
+                    }
+                    keepGoing(result != DialogResult.Yes);
                 });
             }, null);
         }

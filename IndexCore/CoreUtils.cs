@@ -151,22 +151,26 @@ namespace PelneLin
 
         /// <summary>
         /// The index folder name for a workspace: "&lt;name&gt;.idx", name being the workspace
-        /// file's name without its extension, or the workspace folder's name.
+        /// folder's whole pathname, or the workspace file's without its extension, with its
+        /// folders joined by "_", so that workspaces in different folders get different names.
         /// </summary>
         public static string deriveIndexFilename(string solutionPathname)
         {
-            string trimmed = Path.TrimEndingDirectorySeparator(solutionPathname);
-            return (DirectoryExists(trimmed) ? Path.GetFileName(trimmed) : Path.GetFileNameWithoutExtension(trimmed)) + ".idx";
+            string trimmed = Path.TrimEndingDirectorySeparator(Path.GetFullPath(solutionPathname));
+            string name = DirectoryExists(trimmed) ? trimmed : Path.ChangeExtension(trimmed, null);
+            return string.Join("_", name.Split(new[] { '/', '\\', ':' }, StringSplitOptions.RemoveEmptyEntries)) + ".idx";
         }
 
         /// <summary>
         /// The search page's index status and its tooltip. RESULTS_RECEIVED: textArg1 is the number
         /// of results; UPDATING_SEARCH_TAB: textArg1 is the percentage done; SCANNING and UPDATING:
-        /// tipArg1 files done of tipArg2.
+        /// tipArg1 files done of tipArg2, or of no total where tipArg2 is 0.
         /// </summary>
         public static void getStatusText(SearchFormStatusText whichText, int textArg1, int tipArg1, int tipArg2, ref string update, ref string tip)
         {
-            string files = $"{tipArg1} of {tipArg2} file{(tipArg2 == 1 ? "" : "s")}";
+            // Scanning has no total until the files are counted: then only the files done show.
+            int count = tipArg2 > 0 ? tipArg2 : tipArg1;
+            string files = (tipArg2 > 0 ? $"{tipArg1} of " : "") + $"{count} file{(count == 1 ? "" : "s")}";
             (update, tip) = whichText switch
             {
                 SearchFormStatusText.UNINITIALIZED => ("No index", "No index is open."),

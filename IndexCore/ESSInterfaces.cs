@@ -91,6 +91,7 @@ namespace ESSInterfaces
     {
         void onRpcGoTo(string newQuery, string searchType, string documentPathname);
         void onGoToESS(string newQuery, bool doSearch, bool doFileColon, bool doSubstring, int selectionStart, int selectionLength, string messageText, string documentPathname);
+        void cancelDoubleTapContext();
     }
 
     public interface IResultsList

@@ -93,10 +93,19 @@ public class IndexJobsTests
         await Open(c, Path.Combine(root, "ws.sln"));
         List<string> statuses = c.PageMessages().Where(m => (string)m[0]! == "setIndexStatus").Select(m => ((string)m[1]!).Split(' ')[0]).Distinct().ToList();
         Assert.Equal(new[] { "Scanning", "Updating", "Ready" }, statuses.SkipWhile(s => s != "Scanning"));
-        Assert.True(Directory.Exists(Path.Combine(indexes, "Autocreate.idx")));
+        Assert.Contains(c.PageMessages(), m => (string)m[2]! == "Scanning: 0 files checked.");
+        string index = Path.Combine(indexes, root.TrimStart('/').Replace('/', '_') + "_Autocreate.idx");
+        Assert.True(Directory.Exists(index));
         Assert.Equal(1, await Hits(c, "alpha"));
         Assert.Equal(0, await Hits(c, "gamma"));
-        Assert.Equal(Path.Combine(indexes, "Autocreate.idx"), Settings.solutions[Path.Combine(root, "ws.sln")].indexPathname);
+        Assert.Equal(index, Settings.solutions[Path.Combine(root, "ws.sln")].indexPathname);
+
+        // Another folder's autocreate file, in the same place for new indexes, gives it its own index.
+        string other = Folder("d.cs", "int delta;");
+        File.WriteAllText(Path.Combine(other, "PelneLin.autocreate"), "{ }");
+        await Open(c, other);
+        Assert.Equal(0, await Hits(c, "alpha"));
+        Assert.Equal(1, await Hits(c, "delta"));
     }
 
     [Fact]
@@ -167,7 +176,7 @@ public class IndexJobsTests
         await c.WaitFor("showDialog", a => (string)a[0]!["form"]!["Name"]! == "IndexProperties");
         await c.Event("okButton", "click");
         await Status(c, "Ready");
-        string index = Path.Combine(indexes, Path.GetFileName(root) + ".idx");
+        string index = Path.Combine(indexes, root.TrimStart('/').Replace('/', '_') + ".idx");
         Assert.Equal(index, Settings.solutions[root].indexPathname);
         Assert.Equal(new[] { root }, File.ReadAllLines(Path.Combine(index, "roots.txt")));
         Assert.Equal(2, await Hits(c, "alpha"));
@@ -227,7 +236,7 @@ public class IndexJobsTests
         await c.WaitFor("showDialog", a => (string)a[0]!["form"]!["Name"]! == "IndexProperties");
         await c.Event("okButton", "click");
         await Status(c, "Ready");
-        Assert.Equal(Path.Combine(indexes, Path.GetFileName(root) + ".idx"), Settings.solutions[root].indexPathname);
+        Assert.Equal(Path.Combine(indexes, root.TrimStart('/').Replace('/', '_') + ".idx"), Settings.solutions[root].indexPathname);
     }
 
     private static string Folder(string file, string text)
@@ -283,7 +292,7 @@ public class IndexJobsTests
         string other = Folder("d.cs", "int delta;");
         await c.Event("okButton", "click", new()
         {
-            ["rootsEdit"] = root + "\r\n" + other + "\r\n",
+            ["rootsEdit"] = root + "\n" + other + "\n",
             ["exclusionsEdit"] = "*.txt",
             ["indexPrefixTextBox"] = root,
             ["resultsPrefixTextBox"] = "R:",
@@ -340,6 +349,8 @@ public class IndexJobsTests
         await c.Event("filterTextBox", "change", new() { ["filterTextBox"] = "" });
         Assert.Equal(new[] { "a.idx", "b.idx" }, Rows(c).Select(r => r[1]));
 
+        await Act(c, "0", "renameIndexButton");
+        Assert.Equal(0, Program.index.findIndex(Path.Combine(indexes, "a.idx")));
         c.Answer("input", "a2.idx");
         await Act(c, "0", "renameIndexButton");
         string a2 = Path.Combine(indexes, "a2.idx");
@@ -352,6 +363,7 @@ public class IndexJobsTests
         Assert.True(File.Exists(Path.Combine(moveTo, "b.idx", "roots.txt")));
         await Act(c, "0", "recreateIndexButton");
         Assert.False(Directory.Exists(Path.Combine(a2, "_index")));
+        Assert.Equal(0, Program.index.findIndex(a2));
 
         await c.Event("createIndexButton", "click");
         await c.Event("okButton", "click", new() { ["nameTextBox"] = "new.idx", ["rootsEdit"] = root });

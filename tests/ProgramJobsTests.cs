@@ -236,6 +236,16 @@ public class ProgramJobsTests
             await client.WaitFor("setClientEmergencyStop", args => !(bool)args[0]!["value"]!);
             await client.Call("onAbout");
             await client.WaitFor("showDialog", form("AboutBox"));
+
+            // Disable in the indexer's exception dialog sets the same stop, behind which the
+            // indexer waits instead of ending.
+            client.Clear();
+            bool? keepGoing = null;
+            CoreUtils.indexHost!.ShowCrashDialog_Indexer(new IOException("disk full"), goOn => keepGoing = goOn);
+            await client.WaitFor("showDialog", form("IndexExceptionForm"));
+            await client.Event("pauseButton", "click");
+            await client.WaitFor("setClientEmergencyStop", args => (bool)args[0]!["value"]!);
+            Assert.True(keepGoing);
         }
         finally
         {

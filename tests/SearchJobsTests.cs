@@ -306,6 +306,10 @@ public class SearchJobsTests
 
         await w.Results(() => w.Send("onSortOrderChanged", ResultsSortOrder.ALPHABETICAL_BY_FILENAME));
         w.client.Clear();
+        await w.Send("onResultsInput", "a");
+        Assert.Equal(0, (int)(await w.WaitPage("selectResult"))[1]!);
+        await w.Send("onResultsInput", "Backspace");
+        w.client.Clear();
         await w.Send("onResultsInput", "c");
         Assert.Equal(new JArray("selectResult", 2, true), await w.WaitPage("selectResult"));
         Assert.Equal(new JArray("setHeaderMessage", "file", "🔍c"), await w.WaitPage("setHeaderMessage"));
@@ -451,6 +455,13 @@ public class SearchJobsTests
         w.client.Clear();
         await w.client.Call("onRpcGoTo", "", "file", "");
         Assert.Equal(new JArray("setQuery", "file:", 5, 0), await w.WaitPage("setQuery"));
+
+        // Once the client ends the double-tap window, the next go-to searches in the same tab.
+        await w.client.Call("cancelDoubleTapContext");
+        await goTo("epsilon");
+        await w.client.Call("cancelDoubleTapContext");
+        Assert.Equal(new[] { "c.cs(1):epsilon" }, await goTo("epsilon"));
+        Assert.DoesNotContain(w.client.PageMessages(), m => (string)m[0]! == "appendTab");
     }
 
     [Fact]

@@ -1663,7 +1663,7 @@ namespace PelneLin
 			int startIndex = selectedResult >= 0 ? selectedResult : 0;
 			// A single typed character advances past the current selection. Typing the same letter
 			// again then moves to the next item starting with it instead of staying put.
-			if (prefix.Length == 1 && startIndex < hits.length() - 1)
+			if (prefix.Length == 1 && selectedResult >= 0 && startIndex < hits.length() - 1)
 				startIndex = startIndex + 1;
 
 			if (Settings.sortOrder == ResultsSortOrder.ALPHABETICAL_BY_PATH

@@ -98,9 +98,11 @@ namespace PelneLin
                 bool exists = DirectoryReader.IndexExists(_directory);
                 if (wantsWriter() && (_writerMode == WriterMode.None || !exists))
                     tryTakeWriter();
-                if (_writer == null && !exists)
+                // Manage indexes' Recreate deletes _index: until it is next opened for updating,
+                // such an index holds no files. One that was never built is refused.
+                if (_writer == null && !exists && System.IO.Directory.Exists(lucenePathname))
                     throw new ESSIndexException(_pathname + " is empty and can only be built when it is opened for updating.");
-                _reader = _writer != null ? DirectoryReader.Open(_writer, true) : DirectoryReader.Open(_directory);
+                _reader = _writer != null ? DirectoryReader.Open(_writer, true) : exists ? DirectoryReader.Open(_directory) : null;
                 _log.Info("Opened " + _pathname + (_writer == null ? " read-only" : ""));
             }
             catch (Exception e) when (e is IOException || e is UnauthorizedAccessException || e is InvalidOperationException)

@@ -119,8 +119,19 @@ namespace System.Windows.Forms
         /// </summary>
         public string[] Lines
         {
-            get => Text.Split(new[] { "\r\n", "\n", "\r" }, StringSplitOptions.None);
+            get => Text.Split(lineBreaks, StringSplitOptions.None);
             set => Text = string.Join("\r\n", value);
+        }
+
+        private static readonly string[] lineBreaks = { "\r\n", "\n", "\r" };
+
+        /// <summary>
+        /// A multi-line box holds its text with CR LF line breaks, as in WinForms, whatever breaks
+        /// the client sends.
+        /// </summary>
+        protected override void storeClientValue(string value)
+        {
+            base.storeClientValue(Multiline ? string.Join("\r\n", value.Split(lineBreaks, StringSplitOptions.None)) : value);
         }
 
         public int SelectionStart
