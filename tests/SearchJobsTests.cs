@@ -122,6 +122,12 @@ internal sealed class SearchWorkspace : IDisposable
 
 public class SearchJobsTests
 {
+    /// <summary>
+    /// Compares page messages by their text: xunit takes a JArray for a collection whose values
+    /// all look alike, so only the lengths would count.
+    /// </summary>
+    private static void Same(JArray expected, JArray actual) => Assert.Equal(expected.ToString(Formatting.None), actual.ToString(Formatting.None));
+
     [Fact]
     public async Task SearchFindsWordsPhrasesAndWildcardsWithEachOption()
     {
@@ -179,7 +185,7 @@ public class SearchJobsTests
                                                    ResultsSortOrder.ALPHABETICAL_BY_EXTENSION, ResultsSortOrder.REVERSE_ALPHABETICAL_BY_EXTENSION, ResultsSortOrder.ALPHABETICAL_BY_PATH })
             orders.Add(await w.Files(() => w.Send("onSortOrderChanged", order)));
         Assert.Equal(new[] { "cba", "abc", "cba", "acb", "bca", "abc" }, orders);
-        Assert.Equal(new JArray("setSortOrder", "PATH", "Ascending"), await w.WaitPage("setSortOrder"));
+        Same(new JArray("setSortOrder", "PATH", "Ascending"), await w.WaitPage("setSortOrder"));
 
         Assert.Equal(new[] { "a.cs(2):gamma", "b.txt(1):gamma", "c.cs(2):gamma" }, await w.Results(() => w.Send("onVerbosityChange", 1, 0, 3), withStatus: false));
         JObject snippet = JObject.Parse(w.rawRows[0].Split('|', 7)[6]);
@@ -236,12 +242,12 @@ public class SearchJobsTests
 
         Assert.Equal("False,gamma", await suggest("beta gam"));
         Assert.Equal(new[] { "a.cs(1):beta", "a.cs(2):gamma", "b.txt(1):beta", "b.txt(1):gamma" }, await w.Results(() => w.client.Call("onSuggestSelect", "gamma", true, false, "")));
-        Assert.Equal(new JArray("setQuery", "beta gamma", 10, 0), await w.WaitPage("setQuery"));
+        Same(new JArray("setQuery", "beta gamma", 10, 0), await w.WaitPage("setQuery"));
         Assert.Equal("False,code,comment,string", await suggest("beta in:"));
         Assert.Equal("False,code,comment", await suggest("beta -in:co"));
         Assert.Equal("False,a.cs", await suggest("file:A", byShow: true));
         await w.client.Call("onSuggestSelect", "a.cs", false, false, "");
-        Assert.Equal(new JArray("setQuery", "file:a.cs", 9, 0), await w.WaitPage("setQuery"));
+        Same(new JArray("setQuery", "file:a.cs", 9, 0), await w.WaitPage("setQuery"));
     }
 
     [Fact]
@@ -259,7 +265,7 @@ public class SearchJobsTests
         await w.Results(() => w.Send("onSortOrderChanged", ResultsSortOrder.REVERSE_ALPHABETICAL_BY_PATH));
         await w.Send("onQueryChanged", "epsilon", 7, false);
         Assert.Equal(new[] { "c.cs(1):epsilon" }, await w.Results(() => w.Send("onSearch", true)));
-        Assert.Equal(new JArray("appendTab", "epsilon"), await w.WaitPage("appendTab"));
+        Same(new JArray("appendTab", "epsilon"), await w.WaitPage("appendTab"));
         Assert.Equal("cba", await w.Files(() => w.Search("gamma")));
         await w.Send("onRenameTab", 1, "mine");
         await w.Send("onTabOrderChanged", new[] { 1, 0 });
@@ -274,7 +280,7 @@ public class SearchJobsTests
         await w.client.Call("onSolutionClosedAsync");
         await w.WaitPage("resetTabs");
         await w.OpenAgainAsync();
-        Assert.Equal(new JArray("createTabs", 1, "UC:mine", "LQ:beta"), await w.WaitPage("createTabs"));
+        Same(new JArray("createTabs", 1, "UC:mine", "LQ:beta"), await w.WaitPage("createTabs"));
         Assert.Equal("beta", (string)(await w.WaitPage("setQuery"))[1]!);
         await w.Send("onUnlockTab", 1);
         await w.Send("onHistoryBack");
@@ -311,8 +317,8 @@ public class SearchJobsTests
         await w.Send("onResultsInput", "Backspace");
         w.client.Clear();
         await w.Send("onResultsInput", "c");
-        Assert.Equal(new JArray("selectResult", 2, true), await w.WaitPage("selectResult"));
-        Assert.Equal(new JArray("setHeaderMessage", "file", "🔍c"), await w.WaitPage("setHeaderMessage"));
+        Same(new JArray("selectResult", 2, true), await w.WaitPage("selectResult"));
+        Same(new JArray("setHeaderMessage", "file", "🔍c"), await w.WaitPage("setHeaderMessage"));
 
         Task<List<string>> delete(string scope, int row) => w.Results(async () =>
         {
@@ -445,8 +451,8 @@ public class SearchJobsTests
         // first tab back its own search.
         w.client.Clear();
         await w.client.Call("onGoToESS", "epsilon", true, false, false, 0, 7, "", "");
-        Assert.Equal(new JArray("appendTab", "epsilon"), await w.WaitPage("appendTab"));
-        Assert.Equal(new JArray("setTabLabel", 0, "alpha"), await w.WaitPage("setTabLabel", m => (int)m[1]! == 0));
+        Same(new JArray("appendTab", "epsilon"), await w.WaitPage("appendTab"));
+        Same(new JArray("setTabLabel", 0, "alpha"), await w.WaitPage("setTabLabel", m => (int)m[1]! == 0));
         Assert.Equal(3, (await w.Results(() => w.Send("onSelectTab", 0))).Count);
 
         Assert.Equal(new[] { "a.cs(2):gamma delta" }, await w.Results(() => w.client.Call("onRpcGoTo", "gamma delta", "search", "")));
@@ -454,7 +460,7 @@ public class SearchJobsTests
         Assert.Equal(new[] { "a.cs(3):getValue", "a.cs(4):GetValue" }, await w.Results(() => w.client.Call("onRpcGoTo", "Value", "substring", "")));
         w.client.Clear();
         await w.client.Call("onRpcGoTo", "", "file", "");
-        Assert.Equal(new JArray("setQuery", "file:", 5, 0), await w.WaitPage("setQuery"));
+        Same(new JArray("setQuery", "file:", 5, 0), await w.WaitPage("setQuery"));
 
         // Once the client ends the double-tap window, the next go-to searches in the same tab.
         await w.client.Call("cancelDoubleTapContext");
