@@ -10,8 +10,6 @@ namespace PelneLin
         bool ShowCrashDialog_Fatal(Exception e);
         void ShowCrashDialog_Indexer(Exception e, Action<bool> keepGoing);
         Task SaveSettingsAsync();
-        void MessageBox_Show(string message, string title, MessageBoxButtons buttons, MessageBoxIcon icon);
-        Task<DialogResult> MessageBox_ShowAsync(string message, string vsMessage, string consoleMessage, MessageBoxButtons buttons, MessageBoxIcon icon);
         void ShowTrialReminder(int daysRemaining);
     }
 

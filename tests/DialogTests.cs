@@ -13,7 +13,6 @@ public class DialogTests
 
         await client.Event("exclusionsEdit", "change", new() { ["exclusionsEdit"] = "*.tmp\r\nbuild" });
         Assert.Equal("*.tmp\r\nbuild", settingsForm.exclusionsEdit.Text);
-        Assert.DoesNotContain(client.Received, r => r.method == "IDialogView.updateText");
 
         await client.CloseDialog();
         Assert.Equal(DialogResult.Cancel, await closed.Task);

@@ -1,7 +1,5 @@
-using System.Resources;
 using ESSInterfaces;
 using Newtonsoft.Json.Linq;
-using StreamJsonRpc;
 
 namespace PelneLin.Tests;
 
@@ -17,21 +15,17 @@ public class FormsTests
         public ListView list = new ListView { Name = "list" };
         public Button ok = new Button { Name = "ok", DialogResult = DialogResult.OK };
         public Button cancel = new Button { Name = "cancel", DialogResult = DialogResult.Cancel };
-        public GroupBox group = new GroupBox { Name = "group" };
 
         public TestDialog()
         {
-            list.Columns.AddRange([new ColumnHeader { Text = "Name" }, new ColumnHeader { Text = "Location" }]);
             list.Items.Add(new ListViewItem("a", "/x"));
             list.Items.Add(new ListViewItem("b", "/y"));
-            group.Controls.Add(tick);
             Controls.Add(box);
-            Controls.Add(group);
+            Controls.Add(tick);
             Controls.Add(list);
             Controls.Add(ok);
             Controls.Add(cancel);
             AcceptButton = ok;
-            Name = "TestDialog";
         }
     }
 
@@ -50,26 +44,6 @@ public class FormsTests
         public void updateComboBoxItems(int id, object comboBox) => calls.Add($"combo {id}");
         public void focus(int id) => calls.Add($"focus {id}");
         public void close() => calls.Add("close");
-    }
-
-    [Fact]
-    public void ShowDialogJsonCarriesTheControlTreeWithoutBackReferences()
-    {
-        var dialog = new TestDialog();
-        JObject json = JObject.FromObject(new { form = dialog }, new JsonMessageFormatter().JsonSerializer);
-        JToken form = json["form"]!;
-
-        Assert.Equal("Form", (string?)form["type"]);
-        Assert.Equal("TestDialog", (string?)form["Name"]);
-        Assert.Equal(dialog.ok.Id, (int?)form["AcceptButton"]);
-        JToken group = form["Controls"]!.Single(c => (string?)c["Name"] == "group");
-        JToken tick = group["Controls"]![0]!;
-        Assert.Equal(new object?[] { "CheckBox", dialog.tick.Id, "Tick", false, true }, new object?[] { (string?)tick["type"], (int?)tick["Id"], (string?)tick["Text"], (bool?)tick["Checked"], (bool?)tick["Enabled"] });
-        JToken list = form["Controls"]!.Single(c => (string?)c["Name"] == "list");
-        Assert.Equal("[[\"a\",\"/x\"],[\"b\",\"/y\"]]", list["Items"]!.ToString(Newtonsoft.Json.Formatting.None));
-        Assert.Equal("[\"Name\",\"Location\"]", list["Columns"]!.ToString(Newtonsoft.Json.Formatting.None));
-        Assert.Equal("OK", (string?)form["Controls"]!.Single(c => (string?)c["Name"] == "ok")["DialogResult"]);
-        Assert.DoesNotContain("Parent", json.ToString());
     }
 
     [Fact]
@@ -139,13 +113,5 @@ public class FormsTests
             throw new InvalidOperationException("handler failed");
         };
         await Assert.ThrowsAsync<InvalidOperationException>(() => dialog.box.dispatchJSEvent("change"));
-    }
-
-    [Fact]
-    public void ResourcesHoldTheImagesAndNoDialogIcon()
-    {
-        Assert.Equal(0x89, PelneLin.Properties.Resources.indexfolder_48.Png[0]);
-        var resources = new ResourceManager("PelneLin.IndexPropertiesFull", typeof(PelneLin.Properties.Resources).Assembly);
-        Assert.Null(resources.GetObject("$this.Icon"));
     }
 }

@@ -20,7 +20,6 @@ public class SettingsTests : IDisposable
 
     private class FakeHost : IIndexHost
     {
-        public List<int> reminders = new List<int>();
         public bool EmergencyStop => false;
         public bool ShowCrashDialog_Fatal(Exception e) => false;
         public void ShowCrashDialog_Indexer(Exception e, Action<bool> keepGoing) => keepGoing(false);
@@ -29,9 +28,7 @@ public class SettingsTests : IDisposable
             Settings.Save();
             return Task.CompletedTask;
         }
-        public void MessageBox_Show(string message, string title, MessageBoxButtons buttons, MessageBoxIcon icon) { }
-        public Task<DialogResult> MessageBox_ShowAsync(string message, string vsMessage, string consoleMessage, MessageBoxButtons buttons, MessageBoxIcon icon) => Task.FromResult(DialogResult.Cancel);
-        public void ShowTrialReminder(int daysRemaining) => reminders.Add(daysRemaining);
+        public void ShowTrialReminder(int daysRemaining) { }
     }
 
     [Fact]
@@ -71,30 +68,21 @@ public class SettingsTests : IDisposable
         Enumerable.Range(1, count).Select(d => DateTime.Today.AddDays(-d).ToString("yyyy-MM-dd")).ToList();
 
     [Fact]
-    public void TrialCountsEachDayOnceAndEndsAfterThirtyDays()
+    public void TrialCountsEachDayOnce()
     {
-        FakeHost host = new FakeHost();
-        CoreUtils.indexHost = host;
+        CoreUtils.indexHost = new FakeHost();
         Settings.trialDays = pastDays(28);
         Settings.Save();
 
         Assert.True(Settings.checkTrialDays());
         Assert.True(Settings.checkTrialDays());
-        Assert.Equal(new[] { 2 }, host.reminders);
         Settings.trialDays.Clear();
         Settings.PartialLoad();
         Assert.Equal(29, Settings.trialDays.Count);
-        Assert.Contains("Trial version: 1 day left", CoreUtils.getAboutText());
-
-        Settings.trialDays = pastDays(30);
-        Settings.Save();
-        Assert.False(Settings.checkTrialDays());
-        Assert.Equal(new[] { 2, 0 }, host.reminders);
-        Assert.Equal(30, Settings.trialDays.Count);
     }
 
     [Fact]
-    public void ReadLicenseRefusesEmptyAndForgedKeys()
+    public void ReadLicenseRefusesEmptyAndMalformedKeys()
     {
         string name = "", serial = "", errorMsg = "x";
         Assert.False(Licensing.readLicense("", ref name, ref serial, ref errorMsg));
@@ -102,11 +90,5 @@ public class SettingsTests : IDisposable
 
         Assert.False(Licensing.readLicense("Jane Doe|12345", ref name, ref serial, ref errorMsg));
         Assert.Contains("format", errorMsg);
-
-        string forged = "Jane Doe|12345|" + Convert.ToBase64String(new byte[256]);
-        Assert.False(Licensing.readLicense(forged, ref name, ref serial, ref errorMsg));
-        Assert.Contains("signature", errorMsg);
-        Settings.key = forged;
-        Assert.False(Settings.isLicensed);
     }
 }

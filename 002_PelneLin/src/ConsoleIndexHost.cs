@@ -3,55 +3,45 @@ using PelneLin;
 
 namespace System.Global
 {
-    /// <summary>
-    /// The console's callbacks from the shared core, over its Utils: everything is reported on
-    /// standard error and nothing is shown.
-    /// </summary>
-    internal sealed class ConsoleIndexHost : IIndexHost
-    {
-        public bool EmergencyStop => false;
+   /// <summary>
+   /// The console's callbacks from the shared core, over its Utils: everything is reported on
+   /// standard error and nothing is shown.
+   /// </summary>
+   internal sealed class ConsoleIndexHost:IIndexHost
+   {
+      public bool EmergencyStop=>false;
 
-        /// <summary>
-        /// The crash report goes to the log and to standard error.
-        /// </summary>
-        public bool ShowCrashDialog_Fatal(Exception e)
-        {
-            CoreUtils.getLogger(typeof(ConsoleIndexHost)).Fatal("Fatal crash", e);
-            Utils.MessageBox_Show(CoreUtils.buildCrashDump(this, Thread.CurrentThread.Name ?? "", e, new StackTrace(), ""), Constants.ESS, MessageBoxButtons.OK, MessageBoxIcon.Error);
-            return true;
-        }
+      /// <summary>
+      /// The crash report goes to the log and to standard error.
+      /// </summary>
+      public bool ShowCrashDialog_Fatal(Exception e)
+      {
+         CoreUtils.getLogger(typeof(ConsoleIndexHost)).Fatal("Fatal crash",e);
+         Utils.MessageBox_Show(CoreUtils.buildCrashDump(this,Thread.CurrentThread.Name??"",e,new StackTrace(),""),Constants.ESS,MessageBoxButtons.OK,MessageBoxIcon.Error);
+         return true;
+      }
 
-        /// <summary>
-        /// Reported as a crash, and the indexer stops (the console takes no writer, so it runs
-        /// none).
-        /// </summary>
-        public void ShowCrashDialog_Indexer(Exception e, Action<bool> keepGoing)
-        {
-            ShowCrashDialog_Fatal(e);
-            keepGoing(false);
-        }
+      /// <summary>
+      /// Reported as a crash, and the indexer stops (the console takes no writer, so it runs
+      /// none).
+      /// </summary>
+      public void ShowCrashDialog_Indexer(Exception e,Action<bool> keepGoing)
+      {
+         ShowCrashDialog_Fatal(e);
+         keepGoing(false);
+      }
 
-        public Task SaveSettingsAsync()
-        {
-            return Utils.SaveSettingsAsync();
-        }
+      public Task SaveSettingsAsync()
+      {
+         return Utils.SaveSettingsAsync();
+      }
 
-        public void MessageBox_Show(string message, string title, MessageBoxButtons buttons, MessageBoxIcon icon)
-        {
-            Utils.MessageBox_Show(message, title, buttons, icon);
-        }
-
-        public Task<DialogResult> MessageBox_ShowAsync(string message, string vsMessage, string consoleMessage, MessageBoxButtons buttons, MessageBoxIcon icon)
-        {
-            return Utils.MessageBox_ShowAsync(message, vsMessage, consoleMessage, buttons, icon);
-        }
-
-        /// <summary>
-        /// The console's Utils shows no dialogs, so the reminder shows nothing.
-        /// </summary>
-        public void ShowTrialReminder(int daysRemaining)
-        {
-            Utils.ShowModalDialog(new TrialReminder(daysRemaining));
-        }
-    }
-}
+      /// <summary>
+      /// The console's Utils shows no dialogs, so the reminder shows nothing.
+      /// </summary>
+      public void ShowTrialReminder(int daysRemaining)
+      {
+         Utils.ShowModalDialog(new TrialReminder(daysRemaining));
+      }
+   } //end class
+} //end namespace

@@ -18,10 +18,6 @@ namespace PelneLin
         public bool isFirstForFile;
         public bool isFirstForLine;
 
-        /// <summary>
-        /// The file's text, when the Result was built with includeChunk.
-        /// </summary>
-        internal Chunk? chunk;
         internal bool location;
         internal int[][] subresults = Array.Empty<int[]>();
         internal List<(int n, string text)> snippetLines = new List<(int n, string text)>();
@@ -70,7 +66,7 @@ namespace PelneLin
 
         /// <summary>
         /// The Result of a row, showing its subresult-th hit; file text comes through
-        /// chunkCache, and includeChunk keeps it in the Result. resultsCache is the caller's (it
+        /// chunkCache, where it stays whatever includeChunk says. resultsCache is the caller's (it
         /// keeps what this returns).
         /// </summary>
         public static Result buildVirtualItem(ESSHitCollector hits, int itemIndex, int subresult, bool forDisplay, int verbosity, bool includeChunk, Dictionary<string, Chunk> chunkCache, Dictionary<int, Result> resultsCache)
@@ -85,8 +81,6 @@ namespace PelneLin
             result.columnValues[Cols.FOLDER] = Path.GetDirectoryName(row.file.path) ?? "";
             result.columnValues[Cols.FILE] = Path.GetFileName(row.file.path);
             Chunk? chunk = Chunk.get(row.file.indexPath, chunkCache);
-            if (includeChunk)
-                result.chunk = chunk;
             if (row.hits.Length == 0)
             {
                 result.location = chunk != null;
