@@ -168,7 +168,7 @@ namespace PelneLin
         /// </summary>
         public static void getStatusText(SearchFormStatusText whichText, int textArg1, int tipArg1, int tipArg2, ref string update, ref string tip)
         {
-            // Scanning has no total until the files are counted: then only the files done show.
+            // Scanning reports no total (0): then only the files done show.
             int count = tipArg2 > 0 ? tipArg2 : tipArg1;
             string files = (tipArg2 > 0 ? $"{tipArg1} of " : "") + $"{count} file{(count == 1 ? "" : "s")}";
             (update, tip) = whichText switch
