@@ -425,7 +425,9 @@ public class IndexJobsTests
         c.Answer("folder", other);
         await c.Event("rootBrowseButton", "click");
         Assert.Equal(root + "\r\n" + other + "\r\n", (string)c.Received.Last(r => r.method == "IDialogView.updateText").args[0]!["text"]!);
-        await c.Call("onJSEvent", c.ControlId("rootDeleteButton"), "click", new Dictionary<string, string> { [box + ".sel"] = "2,2" });
+        string caret = (other.Length + 1).ToString();
+        await c.Call("onJSEvent", c.ControlId("rootDeleteButton"), "click", new Dictionary<string, string> { [box] = other + "\n" + root + "\n", [box + ".sel"] = caret + "," + caret });
+        Assert.Equal(other + "\r\n", (string)c.Received.Last(r => r.method == "IDialogView.updateText").args[0]!["text"]!);
         await c.Event("okButton", "click", new() { ["nameTextBox"] = " new.idx ", ["locationTextBox"] = indexes + " " });
         await Status(c, "Ready");
         Assert.Equal(new[] { other }, File.ReadAllLines(Path.Combine(indexes, "new.idx", "roots.txt")));

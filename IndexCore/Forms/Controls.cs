@@ -131,8 +131,20 @@ namespace System.Windows.Forms
         /// </summary>
         protected override void storeClientValue(string value)
         {
-            base.storeClientValue(Multiline ? string.Join("\r\n", value.Split(lineBreaks, StringSplitOptions.None)) : value);
+            _sentValue = value;
+            base.storeClientValue(Multiline ? crlf(value) : value);
         }
+
+        private string _sentValue = "";
+
+        private static string crlf(string text) => string.Join("\r\n", text.Split(lineBreaks, StringSplitOptions.None));
+
+        /// <summary>
+        /// A position the client sent with this box's value counts in the text as sent; in a
+        /// multi-line box it moves by the line breaks made CR LF before it.
+        /// </summary>
+        private int storedPosition(int position) =>
+            Multiline && clientValueSent ? crlf(_sentValue.Substring(0, Math.Min(position, _sentValue.Length))).Length : position;
 
         public int SelectionStart
         {
@@ -172,8 +184,8 @@ namespace System.Windows.Forms
 
         public override void setClientSelection(int start, int end)
         {
-            _selectionStart = start;
-            _selectionLength = end - start;
+            _selectionStart = storedPosition(start);
+            _selectionLength = storedPosition(end) - _selectionStart;
         }
     }
 
