@@ -193,6 +193,7 @@ public class IndexJobsTests
         Assert.Equal("ws.sln", (string)(await c.WaitFor("unindexedSolutionPrompt"))[0]!["solutionName"]!);
         await c.Call("onUnindexedSolutionUseExistingAsync");
         await c.WaitFor("showDialog", a => (string)a[0]!["form"]!["Name"]! == "OpenIndex");
+        Assert.Equal("Details", (string)ListView(c)["View"]!);
         await c.Event("indexesListView", "change", new() { ["indexesListView"] = "0" });
         await c.Event("okButton", "click");
         await Status(c, "Ready");
@@ -315,10 +316,15 @@ public class IndexJobsTests
     /// <summary>
     /// The rows of the shown indexes list as the client last got them.
     /// </summary>
+    /// <summary>
+    /// The indexes list of the last dialog shown.
+    /// </summary>
+    private static JToken ListView(RpcTestClient c) => c.Received.Last(r => r.method == "showDialog").args.SelectTokens("$..Controls[?(@.Name == 'indexesListView')]").First();
+
     private static List<string[]> Rows(RpcTestClient c)
     {
         (string method, JToken args) = c.Received.Last(r => r.method == "showDialog" || r.method == "IDialogView.updateListViewItems");
-        JToken list = method == "showDialog" ? args.SelectTokens("$..Controls[?(@.Name == 'indexesListView')]").First() : args[0]!["listView"]!;
+        JToken list = method == "showDialog" ? ListView(c) : args[0]!["listView"]!;
         return list["Items"]!.ToObject<List<string[]>>()!;
     }
 
@@ -338,6 +344,7 @@ public class IndexJobsTests
         string cIndex = await Recorded(null, root, indexes, "c.idx");
         await Open(c, root);
         await c.Call("onManageIndexes");
+        Assert.Equal("Details", (string)ListView(c)["View"]!);
         Assert.Equal(new[] { indexes, "a.idx", "Yes", root, root }, Rows(c)[0]);
         Assert.Equal(3, Rows(c).Count);
 

@@ -468,6 +468,11 @@ public class SearchJobsTests
         await w.client.Call("cancelDoubleTapContext");
         Assert.Equal(new[] { "c.cs(1):epsilon" }, await goTo("epsilon"));
         Assert.DoesNotContain(w.client.PageMessages(), m => (string)m[0]! == "appendTab");
+
+        // The current query's filters go before the text gone to.
+        await w.Search("alpha ext:cs");
+        await w.client.Call("onRpcGoTo", "gamma", "search", "");
+        Same(new JArray("setQuery", "ext:cs gamma", 7, 5), await w.WaitPage("setQuery"));
     }
 
     [Fact]

@@ -533,7 +533,7 @@ namespace PelneLin {
             indexesListView.Size = new System.Drawing.Size(1038, 400);
             indexesListView.TabIndex = 10;
             indexesListView.UseCompatibleStateImageBehavior = false;
-            indexesListView.View = View.LargeIcon;
+            indexesListView.View = View.Details;
             indexesListView.ItemSelectionChanged += indexesListView_ItemSelectionChanged;
 
             columnHeaderLocation.Text = "Location";

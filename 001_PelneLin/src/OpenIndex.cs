@@ -224,7 +224,7 @@ namespace PelneLin
             this.indexesListView.Size = new Size(1038, 359);
             this.indexesListView.TabIndex = 1;
             this.indexesListView.UseCompatibleStateImageBehavior = false;
-            this.indexesListView.View = View.LargeIcon;
+            this.indexesListView.View = View.Details;
             this.indexesListView.ItemSelectionChanged += new ListViewItemSelectionChangedEventHandler(this.indexesListView_ItemSelectionChanged);
             this.indexesListView.DoubleClick += new EventHandler(this.indexesListView_DoubleClick);
             // 

@@ -189,9 +189,9 @@ namespace PelneLin
                         negative = true;
                     }
                 }
-                // The gathered filters are prepended only when the current query has a negative
-                // part; then only the new text is selected, after the filter prefix.
-                if (negative)
+                // With filters or a negative part in the current query, only the new text is
+                // selected, after the filter prefix.
+                if (negative || filterQuery != "")
                 {
                     selectionStart = filterQuery.Length;
                     selectionLength = newQuery.Length;

@@ -1,5 +1,6 @@
 using System.Collections;
 using Newtonsoft.Json;
+using Newtonsoft.Json.Converters;
 
 namespace System.Windows.Forms
 {
@@ -32,6 +33,8 @@ namespace System.Windows.Forms
         public bool FullRowSelect { get; set; }
         public bool HideSelection { get; set; } = true;
         public bool UseCompatibleStateImageBehavior { get; set; }
+
+        [JsonProperty, JsonConverter(typeof(StringEnumConverter))]
         public View View { get; set; }
 
         public event ListViewItemSelectionChangedEventHandler? ItemSelectionChanged;
