@@ -96,6 +96,10 @@ namespace PelneLin
 						}
 						DialogResult = DialogResult.OK;
 					}
+					else
+					{
+						sendAndCloseButton.Text = "Send";
+					}
 				}
 			}
 			catch (Exception)

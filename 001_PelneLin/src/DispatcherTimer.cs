@@ -100,6 +100,7 @@ namespace PelneLin
                 }
 
                 _isEnabled = true;
+                _cts?.Dispose();
                 _cts = new CancellationTokenSource();
                 _timerThread = new Thread(TimerLoop)
                 {

@@ -496,6 +496,7 @@ namespace PelneLin
             ShowInTaskbar = false;
             StartPosition = FormStartPosition.CenterParent;
             Text = "Index properties";
+            Load += new EventHandler(IndexPropertiesFull_Load);
             Paint += new PaintEventHandler(IndexPropertiesFull_Paint);
             allSolutionsGroupBox.ResumeLayout(false);
             allSolutionsGroupBox.PerformLayout();

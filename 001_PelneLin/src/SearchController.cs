@@ -472,7 +472,7 @@ namespace PelneLin
 				List<Tuple<string, bool, bool>> tabData = new List<Tuple<string, bool, bool>>();
 				try
 				{
-					var file = File.OpenText(SearchHelper.getSavedHistoryPathname(index.primaryIndexPathname()));
+					using var file = File.OpenText(SearchHelper.getSavedHistoryPathname(index.primaryIndexPathname()));
 					var savedHistory = Newtonsoft.Json.JsonConvert.DeserializeObject<SavedHistory>(file.ReadToEnd());
 					// A missing or empty history is turned into an exception so that it falls into
 					// the same default of one empty tab as a corrupt or absent file.
@@ -2068,7 +2068,7 @@ namespace PelneLin
 				subresult = hits.positions(resultIndex).Count - 1;
 
 			int oldSubresult = 0;
-			resultSubresults.TryGetValue(selectedResult, out oldSubresult);
+			resultSubresults.TryGetValue(resultIndex, out oldSubresult);
 
 			selectedResult = resultIndex;
 			resultSubresults[resultIndex] = subresult;
@@ -2883,7 +2883,7 @@ namespace PelneLin
 
 					if (isSearchRunning)
 					{
-						index.cancelSearch(searchContexts[selectedTab].id);
+						index.cancelSearch(toTab: 0);
 						cancelSearchTokenSource.Cancel();
 						while (isSearchRunning)
 							Thread.Sleep(100);

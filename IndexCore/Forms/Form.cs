@@ -50,6 +50,8 @@ namespace System.Windows.Forms
         public FormBorderStyle FormBorderStyle { get; set; }
         public Icon? Icon { get; set; }
 
+        public event EventHandler? Load;
+
         /// <summary>
         /// Called once the form's controls are set: from now on changes go to dialogView.
         /// </summary>
@@ -81,11 +83,12 @@ namespace System.Windows.Forms
         }
 
         /// <summary>
-        /// Sends, once the form is shown, what its JSON does not carry: the focus code asked for
-        /// before.
+        /// Raises Load once the form is shown, then sends what its JSON does not carry: the focus
+        /// code asked for before.
         /// </summary>
         public void updateView()
         {
+            Load?.Invoke(this, EventArgs.Empty);
             if (pendingFocus != 0)
             {
                 view?.focus(pendingFocus);
