@@ -257,6 +257,11 @@ public class IndexJobsTests
         await Open(c, root);
         await c.Call("onOpenSecondaryIndex");
         await c.WaitFor("showDialog", a => (string)a[0]!["form"]!["Name"]! == "OpenIndex");
+        // Browsing to the open index selects it, and it can't be opened again.
+        await c.Event("indexesListView", "change", new() { ["indexesListView"] = "1" });
+        c.Answer("folder", Settings.solutions[root].indexPathname);
+        await c.Event("browseButton", "click");
+        Assert.False((bool)c.Received.Last(r => r.method == "IDialogView.updateEnabled" && (string)r.args[0]!["id"]! == c.ControlId("okButton")).args[0]!["enabled"]!);
         await c.Event("indexesListView", "change", new() { ["indexesListView"] = "1" });
         await c.Event("okButton", "click");
         await HitsBecome(c, "delta", 1);

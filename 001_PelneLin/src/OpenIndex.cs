@@ -51,6 +51,8 @@ namespace PelneLin
             // The filter text is lower-cased before it is passed on, so the list is rebuilt on
             // every keystroke.
             Settings.populateIndexList(filterTextBox.Text.ToLowerInvariant(), _index, indexesListView, indexPathnameToSelect);
+            // Selecting rows here raises no ItemSelectionChanged, so Open follows the new selection.
+            okButton.Enabled = isSelectionValid();
         }
 
         /// <summary>
