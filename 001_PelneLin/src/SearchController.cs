@@ -923,6 +923,9 @@ namespace PelneLin
 			{
 				index.cancelSearch(toTab: 0);
 				cancelSearchTokenSource.Cancel();
+				// Every tab's search is cancelled, so no other tab is left waiting for one.
+				foreach (SearchContext searchContext in searchContexts)
+					searchContext.isRunning = false;
 				while (isSearchRunning)
 					Thread.Sleep(100);
 				searchView.setSpinnerAndStopButton(false);
@@ -1177,6 +1180,8 @@ namespace PelneLin
 			if (isSearchRunning)
 			{
 				index.cancelSearch(toTab: 0);
+				foreach (SearchContext searchContext in searchContexts)
+					searchContext.isRunning = false;
 				searchView.setSpinnerAndStopButton(false);
 				// The search shuts up shop and reports its progress, then the UI finishes the job.
 			}
