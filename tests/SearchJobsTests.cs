@@ -279,7 +279,10 @@ public class SearchJobsTests
 
         await w.client.Call("onSolutionClosedAsync");
         await w.WaitPage("resetTabs");
+        // The one tab left after closing is the selected one.
+        await w.Send("onAppendTab", 1);
         await w.OpenAgainAsync();
+        Assert.DoesNotContain(w.client.Received, r => r.method == "showDialog" && (string)r.args[0]!["form"]!["Name"]! == "CrashDialog");
         Same(new JArray("createTabs", 1, "UC:mine", "LQ:beta"), await w.WaitPage("createTabs"));
         Assert.Equal("beta", (string)(await w.WaitPage("setQuery"))[1]!);
         await w.Send("onUnlockTab", 1);
@@ -410,6 +413,12 @@ public class SearchJobsTests
     public async Task ExportToAFileAndTheClipboardInTheDefaultAndACustomFormat()
     {
         using SearchWorkspace w = await SearchWorkspace.OpenAsync();
+        // A page reloaded with an empty query box has no results to copy.
+        await w.Search("gamma");
+        await w.Send("onQueryChanged", "", 0, false);
+        await w.client.Call("onSearchFormLoaded", true, "");
+        await w.Send("OnExportResults", true);
+        Assert.Contains("no results to copy", (string)(await w.client.WaitFor("showMessageBox"))[0]!["message"]!);
         await w.Search("gamma");
         string exported = Path.Combine(w.folder, "out.txt"), custom = "<file>(<line>)\\t<hit>";
         w.client.Clear();

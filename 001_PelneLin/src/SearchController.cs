@@ -410,6 +410,7 @@ namespace PelneLin
 				// A single fresh context is kept so that code indexing searchContexts[selectedTab]
 				// still has a tab.
 				searchContexts.Add(new SearchContext());
+				selectedTab = 0;
 				searchView.resetTabs();
 
 				statuses.Clear();
@@ -455,7 +456,7 @@ namespace PelneLin
 				}
 				searchView.createTabs(selectedTab, tabData);
 
-				hits = null;
+				clearResults();
 				if (currentQuery != "")
 				{
 					onSearch(isNewTab: false, documentPathname);
@@ -1050,6 +1051,7 @@ namespace PelneLin
 												{
 													searchContext.isRunning = false;
 													searchContext.hits = sc;
+													searchContext.resultsQuery = searchQuery;
 													searchContext.resultListState = sc == null || sc.length() == 0 ? ResultsListState.NO_HITS : ResultsListState.RESULTS;
 													searchContext.resultsSelectedIndex = -1;
 													searchContext.resultsTopIndex = 0;
