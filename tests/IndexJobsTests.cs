@@ -319,13 +319,13 @@ public class IndexJobsTests
     }
 
     /// <summary>
-    /// The rows of the shown indexes list as the client last got them.
-    /// </summary>
-    /// <summary>
     /// The indexes list of the last dialog shown.
     /// </summary>
     private static JToken ListView(RpcTestClient c) => c.Received.Last(r => r.method == "showDialog").args.SelectTokens("$..Controls[?(@.Name == 'indexesListView')]").First();
 
+    /// <summary>
+    /// The rows of the shown indexes list as the client last got them.
+    /// </summary>
     private static List<string[]> Rows(RpcTestClient c)
     {
         (string method, JToken args) = c.Received.Last(r => r.method == "showDialog" || r.method == "IDialogView.updateListViewItems");
