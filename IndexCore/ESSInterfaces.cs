@@ -196,7 +196,7 @@ namespace ESSInterfaces
     }
 
     /// <summary>
-    /// What the back end reaches its client through (RpcHost in 001).
+    /// What the back end reaches its client through (RpcHost in the back end).
     /// </summary>
     public interface IHost
     {

@@ -28,7 +28,7 @@ namespace Stubs
         {
             var command = args.SkipWhile(a => a == "--").ToList();
             if (command.Count == 0)
-                command = ["dotnet", Path.Combine(repoRoot(), "001_PelneLin", "bin", "Debug", "net10.0", "PelneLin.dll")];
+                command = ["dotnet", Path.Combine(repoRoot(), "PelneLin", "bin", "Debug", "net10.0", "PelneLin.dll")];
             var start = new ProcessStartInfo(command[0]) { RedirectStandardInput = true, RedirectStandardOutput = true };
             command.Skip(1).ToList().ForEach(start.ArgumentList.Add);
             Console.Error.WriteLine("client stand-in: starting " + string.Join(' ', command));
