@@ -447,12 +447,12 @@ namespace PelneLin
 				List<Tuple<string, bool, bool>> tabData = new List<Tuple<string, bool, bool>>();
 				// On reload the existing contexts are kept, and the view is rebuilt from them. If
 				// there is a current query, its search is run again because hits were dropped.
-				for (int context = 0; context < searchContexts.Count; context++)
+				for (int tab = 0; tab < searchContexts.Count; tab++)
 				{
-					var s = searchContexts[context];
+					var context = searchContexts[tab];
 					// The tab shows its label if set, otherwise its query. The third item records
 					// whether the text is a user label.
-					tabData.Add(new Tuple<string, bool, bool>(s.label != "" ? s.label : s.query, s.isLocked, s.label != ""));
+					tabData.Add(new Tuple<string, bool, bool>(context.label != "" ? context.label : context.query, context.isLocked, context.label != ""));
 				}
 				searchView.createTabs(selectedTab, tabData);
 
@@ -481,9 +481,9 @@ namespace PelneLin
 						throw new Newtonsoft.Json.JsonSerializationException();
 					file.Close();
 
-					for (int context = 0; context < savedHistory.history.Count; context++)
+					for (int tab = 0; tab < savedHistory.history.Count; tab++)
 					{
-						SearchContext newContext = new SearchContext(savedHistory.history[context]);
+						SearchContext newContext = new SearchContext(savedHistory.history[tab]);
 						searchContexts.Add(newContext);
 						tabData.Add(new Tuple<string, bool, bool>(newContext.label != "" ? newContext.label : newContext.query, newContext.isLocked, newContext.label != ""));
 					}
@@ -767,7 +767,7 @@ namespace PelneLin
 				if (tab != selectedTab)
 				{
 					// Switch to the unlocked tab.
-					// Reuse the same algorithm as SearchView.onSelectTab() to avoid flicker.
+					// Reuse the same algorithm as onSelectTab() to avoid flicker.
 					if (selectedTab != -1)
 						writeToContext(searchContexts[selectedTab]);
 					selectedTab = tab;
@@ -1166,10 +1166,10 @@ namespace PelneLin
 				}
 				else
 				{
-					using (FSDirectory controlled
+					using (FSDirectory directory
 						= FSDirectory.Open(new System.IO.DirectoryInfo(@"c:\this\does\not\exist\or\at\least\it\would\be\most\odd\if\it\did")))
 					{
-						using (IndexReader indexReader = DirectoryReader.Open(controlled))
+						using (IndexReader indexReader = DirectoryReader.Open(directory))
 						{
 						}
 					}
@@ -1360,16 +1360,16 @@ namespace PelneLin
 
 					int[][] subresults = item.allSubresults();
 
-					bool first = item.isFirstForFolder;
+					bool isFirstForFolder = item.isFirstForFolder;
 					// The three flags are sent in this order as the row's first, second and third
 					// fields.
-					bool last = item.isFirstForFile;
-					bool next = item.isFirstForLine;
+					bool isFirstForFile = item.isFirstForFile;
+					bool isFirstForLine = item.isFirstForLine;
 					string folder = item.columnValues[Cols.FOLDER];
 					string file = item.columnValues[Cols.FILE];
 					// The file name is escaped for HTML because it is embedded in markup.
-					string fileWithIcon = file.Replace("&", "&amp;").Replace("<", "&lt;");
-					file = "<span class='file-icon file-icon-type-[file-icon-type]'></span> " + fileWithIcon;
+					string escapedFile = file.Replace("&", "&amp;").Replace("<", "&lt;");
+					file = "<span class='file-icon file-icon-type-[file-icon-type]'></span> " + escapedFile;
 					string number = hits.isIgnoringPositions() ? "" : item.columnValues[Cols.LINE];
 					// Rows with several subresults get a dimmed count before the line number.
 					if (subresults.Length > 1)
@@ -1386,7 +1386,7 @@ namespace PelneLin
 					}
 
 					// Rows are pipe-separated in a fixed order that the view splits apart.
-					results[i] = string.Format("{0}|{1}|{2}|{3}|{4}|{5}|{6}", first, last, next, folder, file, number, snippetJson);
+					results[i] = string.Format("{0}|{1}|{2}|{3}|{4}|{5}|{6}", isFirstForFolder, isFirstForFile, isFirstForLine, folder, file, number, snippetJson);
 				}
 
 				// Don't let the results cache grow indefinitely - a single search could require megabytes of results cache.
@@ -1684,8 +1684,7 @@ namespace PelneLin
 						string folder = _getSortColumnValue(item).ToLower();
 						if (folder.StartsWith(prefix))
 							return item;
-						char pathnameSeparator = Path.DirectorySeparatorChar;
-						string nestedKey = pathnameSeparator + prefix;
+						string nestedKey = Path.DirectorySeparatorChar + prefix;
 						if (folder.IndexOf(nestedKey) != -1)
 							return item;
 					}
@@ -1822,7 +1821,7 @@ namespace PelneLin
 						= (Settings.sortOrder == ResultsSortOrder.ALPHABETICAL_BY_EXTENSION
 									|| Settings.sortOrder == ResultsSortOrder.REVERSE_ALPHABETICAL_BY_EXTENSION);
 					string extensionPrefix = "";
-					string message = "";
+					string icon = "";
 					if (input == "Backspace")
 					{
 						if (incrementalSearchPrefix.Length > 0)
@@ -1833,7 +1832,7 @@ namespace PelneLin
 							extensionPrefix = matchesExtension && incrementalSearchPrefix.Length > 0 && !incrementalSearchPrefix.StartsWith(".") ? "." : "";
 							var lastEntry = incrementalSearchLineStack[incrementalSearchLineStack.Count - 1];
 							incrementalSearchLineStack.RemoveAt(incrementalSearchLineStack.Count - 1);
-							message = lastEntry.Item1;
+							icon = lastEntry.Item1;
 							selectedResult = lastEntry.Item2;
 							searchView.selectResult(selectedResult, true);
 						}
@@ -1843,15 +1842,15 @@ namespace PelneLin
 						incrementalSearchPrefix += input;
 						extensionPrefix = matchesExtension && !incrementalSearchPrefix.StartsWith(".") ? "." : "";
 						int currentLine = selectedResult;
-						message = selectFromPrefix(extensionPrefix + incrementalSearchPrefix) ? "🔍" : "⚠\uFE0F";
+						icon = selectFromPrefix(extensionPrefix + incrementalSearchPrefix) ? "🔍" : "⚠\uFE0F";
 						// The previous icon and selection are pushed so that Backspace can restore
 						// them step by step.
 						incrementalSearchLineStack.Add(new Tuple<string, int>(incrementalSearchIcon, currentLine));
 					}
 
-					incrementalSearchIcon = message;
+					incrementalSearchIcon = icon;
 
-					searchView.setHeaderMessage(matchesFolder ? "folder" : "file", message + extensionPrefix + incrementalSearchPrefix);
+					searchView.setHeaderMessage(matchesFolder ? "folder" : "file", icon + extensionPrefix + incrementalSearchPrefix);
 
 					// The typed prefix is cleared 2 seconds after the last key press.
 					incrementalSearchTimer.Stop();
@@ -2628,11 +2627,11 @@ namespace PelneLin
 				{
 					Settings.PartialLoad();
 					string primaryIndexPathname = null;
-					string primaryIndexLucenePathame = null;
+					string primaryIndexLucenePathname = null;
 					if (index != null)
 					{
 						primaryIndexPathname = index.primaryIndexPathname();
-						primaryIndexLucenePathame = index.primaryIndexLucenePathame();
+						primaryIndexLucenePathname = index.primaryIndexLucenePathname();
 					}
 					// With no index open, the saved solution entry is used. "Don't index" means it
 					// is already disabled.
@@ -2641,7 +2640,7 @@ namespace PelneLin
 						if (unindexedInfo.indexPathname != "Don't index")
 						{
 							primaryIndexPathname = unindexedInfo.indexPathname;
-							primaryIndexLucenePathame = Path.Combine(unindexedInfo.indexPathname, "_index");
+							primaryIndexLucenePathname = Path.Combine(unindexedInfo.indexPathname, "_index");
 						}
 					}
 					if (primaryIndexPathname == null)
@@ -2678,7 +2677,7 @@ namespace PelneLin
 						_log.Info("\"Disable Source Search for this solution\"...");
 
 						string indexPathname = primaryIndexPathname;
-						string lucenePathname = primaryIndexLucenePathame;
+						string lucenePathname = primaryIndexLucenePathname;
 
 						// Stop searching/indexing so we can delete.
 						Program.searchController.closeAllIndexes();
@@ -3126,8 +3125,8 @@ namespace PelneLin
 					for (int start = 0; start < count; start += batchSize)
 					{
 						doExportBatch(outputFile, lineFormat, start, batchSize);
-						int num = Math.Min(count, start + batchSize);
-						progress.Report((double)num / (double)count, num + " of " + count + " results");
+						int exported = Math.Min(count, start + batchSize);
+						progress.Report((double)exported / count, exported + " of " + count + " results");
 					}
 				}
 			}

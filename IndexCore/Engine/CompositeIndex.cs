@@ -34,7 +34,7 @@ namespace PelneLin
             return indexPathname(0);
         }
 
-        public string primaryIndexLucenePathame()
+        public string primaryIndexLucenePathname()
         {
             return Path.Combine(primaryIndexPathname(), "_index");
         }
