@@ -67,7 +67,7 @@ namespace PelneLin
 			crashDump.Text = crashDumpText.Replace("\r", "").Replace("\n", "\r\n");
 		}
 
-		private async void closeButton_Click(object sender, EventArgs ev)
+		private async void sendAndCloseButton_Click(object sender, EventArgs ev)
 		{
 			sendAndCloseButton.Text = "Sending...";
 			try
@@ -265,7 +265,7 @@ namespace PelneLin
 			this.sendAndCloseButton.TabIndex = 0;
 			this.sendAndCloseButton.Text = "Send";
 			this.sendAndCloseButton.UseVisualStyleBackColor = true;
-			this.sendAndCloseButton.Click += new System.EventHandler(this.closeButton_Click);
+			this.sendAndCloseButton.Click += new System.EventHandler(this.sendAndCloseButton_Click);
 			// 
 			// heading
 			// 

@@ -71,22 +71,22 @@ namespace PelneLin
                 }
                 thisSolutionGroupBox.Text = thisSolutionGroupBox.Text.Replace("$SOLUTION", _solutionPathname);
                 // Private exclusion patterns
-                string text = "";
+                string exclusionsText = "";
                 foreach (string s in index._settings.exclusions)
                 {
-                    text += s + "\r\n";
+                    exclusionsText += s + "\r\n";
                 }
                 // Trim then append one CRLF, so the box ends on a fresh line. An empty list gives
                 // just "\r\n".
-                exclusionsEdit.Text = text.Trim() + "\r\n";
+                exclusionsEdit.Text = exclusionsText.Trim() + "\r\n";
                 ignoreGlobalExclusionsCheckbox.Checked = index._settings.ignoreGlobalExclusions;
                 // Private inclusion patterns
-                string text2 = "";
+                string inclusionsText = "";
                 foreach (string s in index._settings.inclusions)
                 {
-                    text2 += s + "\r\n";
+                    inclusionsText += s + "\r\n";
                 }
-                inclusionsEdit.Text = text2.Trim() + "\r\n";
+                inclusionsEdit.Text = inclusionsText.Trim() + "\r\n";
                 ignoreGlobalInclusionsCheckbox.Checked = index._settings.ignoreGlobalInclusions;
                 // Mappings affecting index access
                 indexPrefixTextBox.Text = p.indexPrefix;

@@ -218,9 +218,9 @@ namespace PelneLin {
 
                         // Holds the characters from Path.GetInvalidFileNameChars with code 32 or
                         // above. Control characters are left out.
-                        string validCharsForFilenames = new string((from c in Path.GetInvalidFileNameChars() where c >= 32 select c).ToArray());
+                        string invalidFilenameChars = new string((from c in Path.GetInvalidFileNameChars() where c >= 32 select c).ToArray());
                         string newName = await Utils.InputBox_ShowAsync("Enter the new name for the index " + oldName,
-                                                        "Rename index", oldName, validCharsForFilenames);
+                                                        "Rename index", oldName, invalidFilenameChars);
                         if(newName != "" && newName != oldName) {
                             int index_i = -1;
                             SolutionIndex? properties = null;

@@ -461,11 +461,10 @@ class SolutionState : ISolutionEvents
                     {
                         string raw = File.ReadAllText(autocreatePathname);
                         // Backslashes are doubled because the replacement is inserted into JSON
-                        // string literals. For example, C:\src becomes C:\\src. Despite its name,
-                        // the variable does not hold forward slashes.
-                        string forwardSlashes = dir.Replace("\\", "\\\\");
-                        raw = raw.Replace("$(RootDir)", forwardSlashes);
-                        raw = raw.Replace("$(AutocreateDir)", forwardSlashes);
+                        // string literals. For example, C:\src becomes C:\\src.
+                        string escapedDir = dir.Replace("\\", "\\\\");
+                        raw = raw.Replace("$(RootDir)", escapedDir);
+                        raw = raw.Replace("$(AutocreateDir)", escapedDir);
                         autocreateSettings = Newtonsoft.Json.JsonConvert.DeserializeObject<AutocreateSettings>(raw);
                     }
                     catch (Exception e) when (e is IOException || e is UnauthorizedAccessException)
@@ -631,13 +630,13 @@ class SolutionState : ISolutionEvents
                     {
                         Settings.solutions.Remove(oldPathname);
                         Settings.solutions[resolvedNew] = indexProperties;
-                        if (Settings.secondaryIndexes.TryGetValue(oldPathname, out List<SecondaryIndexEntry>? entry))
+                        if (Settings.secondaryIndexes.TryGetValue(oldPathname, out List<SecondaryIndexEntry>? entries))
                         {
                             Settings.secondaryIndexes.Remove(oldPathname);
-                            Settings.secondaryIndexes[resolvedNew] = entry;
+                            Settings.secondaryIndexes[resolvedNew] = entries;
                             // Each secondary entry also stores its solution path, so it is updated
                             // along with the dictionary key.
-                            foreach (SecondaryIndexEntry e in entry)
+                            foreach (SecondaryIndexEntry e in entries)
                             {
                                 e.solutionPathname = resolvedNew;
                             }
