@@ -12,24 +12,24 @@ namespace PelneLin
         {
             foreach (KeyValuePair<string, string> p in controlValues.Where(p => !p.Key.EndsWith(".sel")))
             {
-                Control control = Utils.controls[int.Parse(p.Key)]!;
+                Control control = Utils.controls[int.Parse(p.Key)];
                 control.setClientValue(p.Value);
             }
             foreach (KeyValuePair<string, string> p in controlValues.Where(p => p.Key.EndsWith(".sel")))
             {
                 string[] characters = p.Value.Split(',');
-                Control control = Utils.controls[int.Parse(p.Key.Substring(0, p.Key.Length - ".sel".Length))]!;
+                Control control = Utils.controls[int.Parse(p.Key.Substring(0, p.Key.Length - ".sel".Length))];
                 control.setClientSelection(int.Parse(characters[0]), int.Parse(characters[1]));
             }
             int id = int.Parse(idStr);
             await Utils.controls[id].dispatchJSEvent(eventType);
             // After the event, a dialog result other than None closes the view and runs the form's
             // callback.
-            Form parentFrom = (Form)Utils.controls[Utils.parentFormId[id]];
-            if (parentFrom.DialogResult != DialogResult.None)
+            Form parentForm = (Form)Utils.controls[Utils.parentFormId[id]];
+            if (parentForm.DialogResult != DialogResult.None)
             {
                 Utils.host.DialogView.close();
-                await parentFrom.callCallback(parentFrom.DialogResult);
+                await parentForm.callCallback(parentForm.DialogResult);
             }
         }
 

@@ -83,10 +83,8 @@ internal sealed class RpcMessageBox : IMessageBox
     public async Task<DialogResult> ShowAsync(string message, string title, MessageBoxButtons buttons, MessageBoxIcon icon)
     {
         string result = await _client.showMessageBoxAsync(message, title, buttons.ToString(), icon.ToString());
-        // If the reply doesn't parse as a DialogResult name, the result is None, not Cancel,
-        // because TryParse overwrites the preset value with default on failure.
-        DialogResult dialogResult = DialogResult.Cancel;
-        Enum.TryParse(result, out dialogResult);
+        // A reply that doesn't parse as a DialogResult name gives None.
+        Enum.TryParse(result, out DialogResult dialogResult);
         return dialogResult;
     }
 }

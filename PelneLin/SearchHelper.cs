@@ -211,8 +211,7 @@ namespace PelneLin
             bool ignorePositions = hits?.isIgnoringPositions() ?? false;
             // Counts files instead of hits when positions are ignored; e.g. 1234 gives "1,234
             // hits", 1 gives "1 hit" (separator depends on culture).
-            string hitsText = numHits.ToString("n0") + (ignorePositions ? " file" : " hit") + (numHits == 1 ? "" : "s");
-            return hitsText;
+            return numHits.ToString("n0") + (ignorePositions ? " file" : " hit") + (numHits == 1 ? "" : "s");
         }
 
         /// <summary>
@@ -245,8 +244,7 @@ namespace PelneLin
             else
             {
                 text += ", ";
-                // ticks are 100 ns units, so 1E7 ticks is one second.
-                float seconds = ((float)ticks) / ((float)1E7);
+                float seconds = ticks / (float)TimeSpan.TicksPerSecond;
                 if (seconds >= 1.0f)
                 {
                     text += seconds.ToString("n1");
@@ -259,9 +257,7 @@ namespace PelneLin
                 {
                     text += "0.01";
                 }
-                // This branch only runs when positions are not ignored, so the closing bracket is
-                // always added here.
-                text += " seconds" + (ignorePositions ? "" : ")");
+                text += " seconds)";
             }
             return text;
         }

@@ -240,7 +240,7 @@ namespace PelneLin
         /// <returns> empty if user hits cancel </returns>
         public static async Task<string> InputBox_ShowAsync(string prompt, string title, string value, string invalidChars)
         {
-            return await host!.Prompts.InputBoxAsync(prompt, title, value, invalidChars) ?? "";
+            return await host.Prompts.InputBoxAsync(prompt, title, value, invalidChars) ?? "";
         }
 
         public static void openExternal(string url)

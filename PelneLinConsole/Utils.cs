@@ -55,13 +55,13 @@ namespace PelneLin
       /// </summary>
       public static DialogResult MessageBox_Show(string message,string vsMessage,string consoleMessage,MessageBoxButtons buttons,MessageBoxIcon icon)
       {
-        string parameter=message;
+        string fullMessage=message;
 
         // A null or empty console message adds no blank-line separator.
         if(!string.IsNullOrEmpty(consoleMessage))
-          parameter+="\r\n\r\n"+consoleMessage;
+          fullMessage+="\r\n\r\n"+consoleMessage;
 
-        Console.Error.WriteLine(parameter);
+        Console.Error.WriteLine(fullMessage);
 
         return DialogResult.Cancel;
       }
@@ -76,12 +76,12 @@ namespace PelneLin
       /// </summary>
       public static async Task<DialogResult> MessageBox_ShowAsync(string message,string vsMessage,string consoleMessage,string title,MessageBoxButtons buttons,MessageBoxIcon icon)
       {
-        string parameter=message;
+        string fullMessage=message;
 
         if(!string.IsNullOrEmpty(consoleMessage))
-          parameter+="\r\n\r\n"+consoleMessage;
+          fullMessage+="\r\n\r\n"+consoleMessage;
 
-        Console.Error.WriteLine(parameter);
+        Console.Error.WriteLine(fullMessage);
 
         return DialogResult.Cancel;
       }
