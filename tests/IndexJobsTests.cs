@@ -354,12 +354,12 @@ public class IndexJobsTests
         Assert.Equal(3, Rows(c).Count);
 
         await c.Event("filterTextBox", "change", new() { ["filterTextBox"] = "C.IDX" });
-        Assert.Equal("c.idx", Rows(c).Single()[1]);
+        Assert.Equal("c.idx", Rows(c).Single()[Settings.I_NAME]);
         c.Answer("messagebox", "Yes");
         await Act(c, "0", "deleteIndexButton");
         Assert.False(Directory.Exists(cIndex));
         await c.Event("filterTextBox", "change", new() { ["filterTextBox"] = "" });
-        Assert.Equal(new[] { "a.idx", "b.idx" }, Rows(c).Select(r => r[1]));
+        Assert.Equal(new[] { "a.idx", "b.idx" }, Rows(c).Select(r => r[Settings.I_NAME]));
 
         await Act(c, "0", "renameIndexButton");
         Assert.Equal(0, Program.index.findIndex(Path.Combine(indexes, "a.idx")));
@@ -381,7 +381,7 @@ public class IndexJobsTests
         await c.Event("okButton", "click", new() { ["nameTextBox"] = "new.idx", ["rootsEdit"] = root });
         JToken shown = c.Received.Last(r => r.method == "showDialog").args;
         Assert.Equal("ManageIndex", (string)shown[0]!["form"]!["Name"]!);
-        Assert.Equal("new.idx", Rows(c)[(int)shown.SelectTokens("$..Controls[?(@.Name == 'indexesListView')]").First()["SelectedIndices"]![0]!][1]);
+        Assert.Equal("new.idx", Rows(c)[(int)shown.SelectTokens("$..Controls[?(@.Name == 'indexesListView')]").First()["SelectedIndices"]![0]!][Settings.I_NAME]);
 
         await c.CloseDialog();
         await c.Call("onSolutionClosedAsync");
@@ -451,7 +451,7 @@ public class IndexJobsTests
         Assert.Contains("is not a", c.Received.Last(r => r.method.StartsWith("showMessageBox")).args.ToString());
         c.Answer("folder", existing);
         await c.Event("browseButton", "click", new() { ["filterTextBox"] = "zzz" });
-        Assert.Equal(new[] { "new.idx", "old.idx" }, Rows(c).Select(r => r[1]));
+        Assert.Equal(new[] { "new.idx", "old.idx" }, Rows(c).Select(r => r[Settings.I_NAME]));
         Assert.Equal(new[] { 1 }, c.Received.Last(r => r.method == "IDialogView.updateListViewItems").args[0]!["listView"]!["SelectedIndices"]!.ToObject<int[]>());
     }
 }

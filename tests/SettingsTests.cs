@@ -1,5 +1,3 @@
-using PelneLin;
-
 namespace PelneLin.Tests;
 
 [Collection("Settings")]
