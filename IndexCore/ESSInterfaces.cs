@@ -196,7 +196,7 @@ namespace ESSInterfaces
     }
 
     /// <summary>
-    /// What the back end reaches its client through (RpcHost in the back end).
+    /// What the back end reaches its client through (RpcHost).
     /// </summary>
     public interface IHost
     {
